@@ -1,0 +1,9 @@
+public class EmoteSendModel {
+    public int userId;
+    public int emoteId;
+    
+    public EmoteSendModel(int userId, int emoteId) {
+        this.userId = userId;
+        this.emoteId = emoteId;
+    }
+}

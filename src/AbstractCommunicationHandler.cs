@@ -18,7 +18,7 @@ public abstract class AbstractCommunicationHandler : MonoBehaviour
     /// Used as the TCP send buffer size; client commands are small.
     /// </summary>
     protected const int clientCommandByteArraySize = 256;
-    protected const string host = "game-server.example";
+    public string host = "game-server.example";
     protected const int port = 8888;
 
     protected int currentCommandPosition;

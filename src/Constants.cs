@@ -32,15 +32,15 @@ public static class Constants {
 	public static string REMOVE_ADS_PRODUCT_NAME = "com.ralvenor.bomberz.removeads";
 
   public enum ClientCommandType {
-    PING,
-    AUTHORIZE,
+    USER_PING,
+    USER_AUTHORIZE,
     ROOM_JOIN,
     ROOM_QUIT,
-    DIRECTION_CHANGE,
-    BOMB_PLACE,
+    INPUT_DIRECTION_CHANGE,
+    INPUT_BOMB_PLACE,
     EMOTE_SEND,
     PURCHASE_REQUEST,
-    ERROR_REPORT,
+    USER_ERROR_REPORT,
   }
 
   /// <summary>

@@ -283,7 +283,7 @@ public class MainMenuHandler : MonoBehaviour {
 				if (loginPending) {
 					// Players who have not finished the tutorial are sent to tutorial mode.
 					bool isTutorialCompleted = PersistenceHandler.getBooleanProperty(PersistenceHandler.KEY_TUTORIAL_COMPLETED, false);
-					Constants.GameMode mode = isTutorialCompleted ? Constants.GameMode.NORMAL : Constants.GameMode.TUTORIAL;
+					Constants.GameMode mode = isTutorialCompleted ? Constants.GameMode.CLASSIC : Constants.GameMode.TUTORIAL;
 					string username = PersistenceHandler.getStringProperty(PersistenceHandler.KEY_USERNAME, string.Empty);
 					RoomJoinModel model = new RoomJoinModel(mode, username);
 

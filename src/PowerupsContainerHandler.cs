@@ -5,7 +5,7 @@ using UnityEngine;
 
 /// <summary>
 /// Slides the active player's powerup panel in from the screen edge and keeps its count labels in
-/// step with server commands; hidden in the tutorial until the intro ends, and in regular mode only
+/// step with server commands; hidden in the tutorial until the intro ends, and in classic mode only
 /// while the player holds at least one powerup.
 /// </summary>
 public class PowerupsContainerHandler : MonoBehaviour
@@ -27,7 +27,7 @@ public class PowerupsContainerHandler : MonoBehaviour
     private Vector2 targetAnchoredPosition;
 
     /// <summary>
-    /// Whether the powerups should be shown or not. This is only relevant for the regular game mode, though.
+    /// Whether the powerups should be shown or not. This is only relevant for the classic game mode, though.
     /// </summary>    
     private bool shouldShowPowerups;
 
@@ -70,7 +70,7 @@ public class PowerupsContainerHandler : MonoBehaviour
     private void toggle(bool visible, float duration = 0.5f)
     {
         // Hiding is always allowed, but showing is refused while shouldShowPowerups is false, so a
-        // tutorial room or a regular room with no powerups never slides the panel in.
+        // tutorial room or a classic room with no powerups never slides the panel in.
         if (!shouldShowPowerups && visible)
         {
             return;
@@ -132,7 +132,7 @@ public class PowerupsContainerHandler : MonoBehaviour
                 break;
             case Constants.ServerCommandType.ROOM_STATE:
                 roomStateModel = (RoomStateModel)data;
-                // Only the tutorial starts with showing blocked; regular mode recomputes the flag
+                // Only the tutorial starts with showing blocked; classic mode recomputes the flag
                 // from the counts in evaluatePowerups.
                 shouldShowPowerups = roomStateModel.gameMode != Constants.GameMode.TUTORIAL;
                 break;
@@ -240,9 +240,9 @@ public class PowerupsContainerHandler : MonoBehaviour
             }
         }
 
-        // Outside regular mode the labels still refresh, but the visibility flag is left as
+        // Outside classic mode the labels still refresh, but the visibility flag is left as
         // ROOM_STATE set it.
-        if (roomStateModel.gameMode == Constants.GameMode.REGULAR) // only for regular game mode, turns off visibility if evaluation returns no powerup available
+        if (roomStateModel.gameMode == Constants.GameMode.CLASSIC) // only for classic game mode, turns off visibility if evaluation returns no powerup available
         {
             shouldShowPowerups = hasPowerups;
             toggle(shouldShowPowerups);

@@ -104,7 +104,7 @@ public class StateUpdateHandler : MonoBehaviour
             }
 
             float targetRotation;
-            if (playerModel.direction != Constants.Direction.UNKNOWN)
+            if (playerModel.direction != Constants.Direction.NONE)
             {
                 targetRotation = Utils.getRotation(playerModel.direction);
                 playerModel.targetRotation = targetRotation;
@@ -119,7 +119,7 @@ public class StateUpdateHandler : MonoBehaviour
 
             // For turns over 90°, such as a reversal, the turn goes the way the following
             // direction lies, so the spin leads into the next turn.
-            if (playerModel.nextDirection != Constants.Direction.UNKNOWN && System.Math.Abs(rotationDelta) > 90)
+            if (playerModel.nextDirection != Constants.Direction.NONE && System.Math.Abs(rotationDelta) > 90)
             {
                 float nextTargetRotation = Utils.getRotation(playerModel.nextDirection);
                 float nextRotationDelta = Mathf.DeltaAngle(playerModel.rotation, nextTargetRotation);
@@ -226,7 +226,7 @@ public class StateUpdateHandler : MonoBehaviour
                     {
                         StateUpdatePlayerModel playerModel = pair.Value;
 
-                        playerModel.nextDirection = playerModel.direction = Constants.Direction.UNKNOWN;
+                        playerModel.nextDirection = playerModel.direction = Constants.Direction.NONE;
                     }
                     stateUpdatesTimeline.Clear();
                     stateUpdatesTimeline.Add(stateUpdateModel);

@@ -3,8 +3,8 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// Shows the end-of-tutorial menu, then quits the room and joins a new one: instant mode on yes,
-/// regular mode on no.
+/// Shows the end-of-tutorial menu, then quits the room and joins a new classic one, on yes and on
+/// no alike.
 /// </summary>
 public class TutorialMenuHandler : MonoBehaviour
 {
@@ -215,7 +215,7 @@ public class TutorialMenuHandler : MonoBehaviour
                 // do nothing.
                 if ((int)data == userId && triggerredRoomJoin)
 				{
-					Constants.GameMode gameMode = confirmed ? Constants.GameMode.INSTANT : Constants.GameMode.REGULAR;
+					Constants.GameMode gameMode = Constants.GameMode.CLASSIC;
 					string username = PersistenceHandler.getStringProperty(PersistenceHandler.KEY_USERNAME);
 					RoomJoinModel roomJoinModel = new RoomJoinModel(gameMode, username);
 					// Throws if nothing subscribes to onRoomJoin, as the event is invoked without

@@ -161,8 +161,8 @@ public class GameObjectsHandler : MonoBehaviour
                     target = tileOrigin;
                     break;
                 case Constants.ModelType.BRICK:
-                    // The integer Random.Range excludes its upper bound, so this yields 1, 2 or 3.
-                    switch (UnityEngine.Random.Range(1, 4))
+                    // The integer Random.Range excludes its upper bound, so this yields 1, 2, 3 or 4.
+                    switch (UnityEngine.Random.Range(1, 5))
                     {
                         case 2:
                             target = brick2Origin;

@@ -40,9 +40,6 @@ public class HUDHandler : MonoBehaviour {
 		ModelsUpdateHandler.onActiveModelChanged += handleActiveModelChanged;
 		TutorialGameModeHandler.onTutorialToggle += handleTutorialToggle;
         PersistenceHandler.onPropertyChanged += handlePropertyChanged;
-        // This handler is added twice, so it runs twice per tutorial toggle; the repeat only sets
-        // the same flag and tweens again.
-        TutorialGameModeHandler.onTutorialToggle += handleTutorialToggle;
 
         mainContainer = transform.Find("Main");
         topLetterbox = transform.Find("TopLetterbox");

@@ -18,7 +18,12 @@ namespace UnityEngine
         private static bool handlerSet;
 
         public static int frameCount { get; private set; }
-        public static bool quitRequested { get; internal set; }
+        private static int quitFrame = int.MaxValue;
+
+        /// <summary>True once a frame has ended after Application.Quit, as the engine quits at a frame's end.</summary>
+        public static bool quitRequested { get { return frameCount > quitFrame; } }
+
+        internal static void requestQuit() { quitFrame = Math.Min(quitFrame, frameCount); }
 
         internal static bool onMainThread { get { return Thread.CurrentThread.ManagedThreadId == mainThreadId; } }
         internal static float now { get { return (float) clock.Elapsed.TotalSeconds; } }
@@ -36,9 +41,15 @@ namespace UnityEngine
             Scene.roots.Clear();
             DG.Tweening.DOTween.KillAll();
             frameCount = 0;
-            quitRequested = false;
+            quitFrame = int.MaxValue;
             Time.reset();
             Input.reset();
+            Application.resetEvents();
+            Application.targetFrameRate = -1;
+            AudioListener.volume = 1;
+            QualitySettings.SetQualityLevel(0);
+            UnityEngine.EventSystems.EventSystem.reset();
+            UnityEngine.Purchasing.UnityPurchasing.answerPaid(false);
             if (!handlerSet)
             {
                 handlerSet = true;
@@ -91,19 +102,6 @@ namespace UnityEngine
             }
             runDestroys();
             behaviours.RemoveAll(b => b.destroyed);
-        }
-
-        /// <summary>Runs frames at about the given rate for the given time, or until Quit.</summary>
-        public static void run(float seconds, int framesPerSecond = 60)
-        {
-            double end = clock.Elapsed.TotalSeconds + seconds;
-            while (!quitRequested && clock.Elapsed.TotalSeconds < end)
-            {
-                double frameStart = clock.Elapsed.TotalSeconds;
-                runFrame();
-                double rest = 1.0 / framesPerSecond - (clock.Elapsed.TotalSeconds - frameStart);
-                if (rest > 0) { Thread.Sleep(TimeSpan.FromSeconds(rest)); }
-            }
         }
 
         internal static void scheduleDestroy(Object obj, float delay)

@@ -42,7 +42,7 @@ namespace UnityEngine
         public static int targetFrameRate = -1;
         public static string persistentDataPath { get { return Path.GetTempPath(); } }
 
-        public static void Quit() { Debug.Log("application quit"); PlayerLoop.quitRequested = true; }
+        public static void Quit() { Debug.Log("application quit"); PlayerLoop.requestQuit(); }
         public static void OpenURL(string url) { Debug.Log("open url " + url); }
 
         internal static void raiseLog(string condition, string stackTrace, LogType type)

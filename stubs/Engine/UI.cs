@@ -91,10 +91,12 @@ namespace UnityEngine.EventSystems
         {
             get
             {
-                if (instance == null) { instance = new GameObject("EventSystem").AddComponent<EventSystem>(); }
+                if (instance == null) { instance = FindObjectOfType<EventSystem>() ?? new GameObject("EventSystem").AddComponent<EventSystem>(); }
                 return instance;
             }
         }
+
+        internal static void reset() { instance = null; pointedObject = null; }
 
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {

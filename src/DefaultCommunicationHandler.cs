@@ -99,6 +99,12 @@ public class DefaultCommunicationHandler : AbstractCommunicationHandler
     private void readCurrentCommandLength(IAsyncResult result)
     {
         int byteCount = tcpClient.GetStream().EndRead(result);
+        // No bytes means the server closed the connection; Update drops it on its next frame.
+        if (byteCount == 0)
+        {
+            invalidCommandLength = true;
+            return;
+        }
         if (byteCount < commandLengthByteArraySize)
         {
             // A short read continues into the rest of the 2-byte length buffer at the same offset.
@@ -122,6 +128,11 @@ public class DefaultCommunicationHandler : AbstractCommunicationHandler
         // Remaining body bytes; position counts how many have arrived so far.
         int byteLength = currentCommandLength - currentCommandPosition;
         int byteCount = tcpClient.GetStream().EndRead(result);
+        if (byteCount == 0)
+        {
+            invalidCommandLength = true;
+            return;
+        }
         if (byteCount < byteLength) {
             currentCommandPosition += byteCount;
             tcpClient.GetStream().BeginRead(currentCommandBytes, currentCommandPosition, byteLength - byteCount, readCurrentCommand, null);

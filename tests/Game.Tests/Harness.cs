@@ -8,15 +8,22 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>Runs the example's scene in this process, with the real scripts and a fresh prefs file.</summary>
-public class Harness
+/// <summary>
+/// Runs the example's scene in this process, with the real scripts, a fresh prefs file and, when
+/// asked, the stand-in server on 127.0.0.1:8888 (stopped on Dispose).
+/// </summary>
+public class Harness : IDisposable
 {
     public readonly List<string> lines = new List<string>();
     public readonly string prefsPath;
+    public GameServer.Server server;
+    private readonly List<ExampleProcess> processes = new List<ExampleProcess>();
 
-    public Harness(RuntimePlatform platform = RuntimePlatform.LinuxPlayer, string prefs = null)
+    public Harness(RuntimePlatform platform = RuntimePlatform.LinuxPlayer, string prefs = null, bool tutorialCompleted = true, GameServer.Server server = null)
     {
-        prefsPath = prefs ?? Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N") + ".json");
+        this.server = server;
+        if (server != null) { server.Start(); }
+        prefsPath = prefs ?? newPrefs(tutorialCompleted);
         Application.platform = platform;
         PlayerPrefs.load(prefsPath);
         UnityEngine.Debug.onLine += line => { lock (lines) { lines.Add(line); } };
@@ -24,10 +31,19 @@ public class Harness
         frames(0.1f);
     }
 
-    public static void setPref(string prefs, string key, int value)
+    /// <summary>A prefs file of its own, with the tutorial completed unless told otherwise.</summary>
+    public static string newPrefs(bool tutorialCompleted = true)
     {
-        PlayerPrefs.load(prefs);
-        PlayerPrefs.SetInt(key, value);
+        string path = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N") + ".json");
+        File.WriteAllText(path, tutorialCompleted ? "{\"tutorialCompleted\": 1}" : "{}");
+        return path;
+    }
+
+    public void Dispose()
+    {
+        foreach (ExampleProcess process in processes) { process.Dispose(); }
+        if (server != null) { server.Stop(); }
+        frames(0.05f);
     }
 
     public string run(string command) { return GameConsole.execute(command); }
@@ -37,6 +53,25 @@ public class Harness
     public bool logged(string text)
     {
         lock (lines) { return lines.Exists(l => l.Contains(text)); }
+    }
+
+    /// <summary>Types a name and clicks Login, then waits until the room is joined.</summary>
+    public void login(string name = "alice")
+    {
+        run("type UsernameField " + name);
+        run("click LoginButton");
+        until(() => logged("room initialized"));
+    }
+
+    /// <summary>A second player: the example started as a process with its own prefs.</summary>
+    public ExampleProcess second(string name = "bob", string platform = "LinuxPlayer")
+    {
+        ExampleProcess process = new ExampleProcess(newPrefs(), platform);
+        processes.Add(process);
+        process.send("type UsernameField " + name);
+        process.send("click LoginButton");
+        until(() => process.printed("room initialized"), 20);
+        return process;
     }
 
     /// <summary>Runs frames at about 60 a second for the given time.</summary>
@@ -57,5 +92,40 @@ public class Harness
             Thread.Sleep(15);
         }
         if (mustHold) { Assert.Fail("condition not met in " + timeout + " s"); }
+    }
+}
+
+/// <summary>The example run as its own process, driven through its console.</summary>
+public class ExampleProcess : IDisposable
+{
+    private readonly Process process;
+    private readonly List<string> output = new List<string>();
+
+    public ExampleProcess(string prefs, string platform = "LinuxPlayer")
+    {
+        ProcessStartInfo info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Example.dll") + "\" --prefs \"" + prefs + "\" --platform " + platform);
+        info.RedirectStandardInput = info.RedirectStandardOutput = true;
+        process = Process.Start(info);
+        process.OutputDataReceived += (sender, e) => { if (e.Data != null) { lock (output) { output.Add(e.Data); } } };
+        process.BeginOutputReadLine();
+    }
+
+    public void send(string command) { process.StandardInput.WriteLine(command); process.StandardInput.Flush(); }
+
+    public bool printed(string text)
+    {
+        lock (output) { return output.Exists(l => l.Contains(text)); }
+    }
+
+    public void Dispose()
+    {
+        try
+        {
+            send("quit");
+            if (!process.WaitForExit(3000)) { process.Kill(); }
+        }
+        catch (Exception)
+        {
+        }
     }
 }

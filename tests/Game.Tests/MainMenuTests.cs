@@ -6,18 +6,18 @@ public class MainMenuTests
     [Fact]
     public void TypedNameIsStoredAndShownAgainAfterRestart()
     {
-        Harness game = new Harness();
+        using Harness game = new Harness();
         game.run("type UsernameField alice");
         Assert.Contains("\"username\": \"alice\"", System.IO.File.ReadAllText(game.prefsPath));
 
-        Harness restarted = new Harness(prefs: game.prefsPath);
+        using Harness restarted = new Harness(prefs: game.prefsPath);
         Assert.Contains("UsernameField: [alice]", restarted.dump("Canvas/MainMenu"));
     }
 
     [Fact]
     public void FailedLoginSaysServerUnavailableAndQuits()
     {
-        Harness game = new Harness();
+        using Harness game = new Harness();
         game.run("click LoginButton");
         game.until(() => PlayerLoop.quitRequested);
         Assert.True(game.logged("connection initiated; canProceed=True"));
@@ -28,7 +28,7 @@ public class MainMenuTests
     [Fact]
     public void DesktopSoundButtonFlipsStoredFlagAndVolume()
     {
-        Harness game = new Harness();
+        using Harness game = new Harness();
         Assert.DoesNotContain("MobileContainer", game.dump("Canvas/MainMenu"));
         game.run("click Canvas/MainMenu/DesktopContainer/SoundDisableButton");
         game.frames(0.1f);

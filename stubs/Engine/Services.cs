@@ -117,7 +117,7 @@ namespace GoogleMobileAds.Api
 
         public InterstitialAd(string adUnitId) { }
 
-        public void LoadAd(AdRequest request) { loaded = true; }
+        public void LoadAd(AdRequest request) { loaded = true; UnityEngine.Debug.Log("ad loaded"); }
         public bool IsLoaded() { return loaded; }
         public void Destroy() { loaded = false; }
 

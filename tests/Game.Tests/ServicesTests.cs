@@ -57,7 +57,7 @@ public class ServicesTests
         Stopwatch shown = Stopwatch.StartNew();
         Assert.Equal(0f, AudioListener.volume);
         game.until(() => game.logged("ad closed") && AudioListener.volume == 1f, 5);
-        Assert.Equal(2, game.lines.Count(l => l == "ad loaded"));
+        lock (game.lines) { Assert.Equal(2, game.lines.Count(l => l == "ad loaded")); }
         game.until(() => game.server.Received().Count(c => c.type == 2) == 2, 10);
         Assert.InRange(shown.Elapsed.TotalSeconds, 4.5, 8); // 3 s countdown + the 2 s the ad was open
     }
@@ -76,7 +76,8 @@ public class ServicesTests
         // a verdict for a purchase the client never started: the purchase handler throws
         lock (game.server.sync) { game.server.ProcessPurchase(game.server.rooms[0].users[0], "unknown"); }
         game.until(() => PlayerLoop.quitRequested);
-        game.until(() => game.server.Printed().Exists(l => l.Contains("ERROR_REPORT version=1.0 platform=Android device=") && l.Contains("title=NullReferenceException")));
+        game.until(() => game.server.Printed().Exists(l => l.Contains("ERROR_REPORT version=1.0 platform=Android device=") && l.Contains("title=NullReferenceException")
+            && l.Contains("at InAppPurchaseHandler.handlePurchaseProcessed")));
     }
 
     [Fact]
@@ -113,7 +114,7 @@ public class ServicesTests
             Product product = new Product { definition = new ProductDefinition { id = id }, transactionID = id, receipt = "{\"Store\":\"GooglePlay\",\"TransactionID\":\"" + id + "\",\"Payload\":\"p\"}" };
             Assert.Equal(PurchaseProcessingResult.Pending, handler.ProcessPurchase(new PurchaseEventArgs(product)));
         }
-        Assert.Equal(1, game.lines.Count(l => l == "initialize overlay")); // t2 waits in the queue
+        lock (game.lines) { Assert.Equal(1, game.lines.Count(l => l == "initialize overlay")); } // t2 waits in the queue
         System.Reflection.TargetInvocationException unknown = Assert.Throws<System.Reflection.TargetInvocationException>(() => typeof(InAppPurchaseHandler)
             .GetMethod("handlePurchaseProcessed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
             .Invoke(handler, new object[] { new PurchaseProcessedModel("t2", true, new List<PurchaseModel>()) }));

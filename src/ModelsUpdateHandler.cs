@@ -413,8 +413,10 @@ public class ModelsUpdateHandler : MonoBehaviour
                         }
 
                         // The active player is excluded, so the camera does not schedule a cut to
-                        // itself. Ghosts are excluded as well.
-                        if (baseModel != activeModel && !((PlayerModel) baseModel).ghost)
+                        // itself. Ghosts are excluded as well, and so is a player that disappeared
+                        // (its user quit): its object is released at once, so a cut at room end
+                        // would find none.
+                        if (baseModel != activeModel && !((PlayerModel) baseModel).ghost && objectDestroyModel.destroyType != Constants.ObjectDestroyType.DISAPPEARED)
                         {
                             lastDestroyedPlayer = baseModel;
                             lastDestroyedPlayerTimestamp = Utils.getTimestamp();

@@ -77,5 +77,7 @@ public class RoomJobTests
         Assert.True(received(game, Proto.ROOM_QUIT));
         // bob's client is told that alice's player disappeared (DISAPPEARED, no interactor)
         Assert.Contains(game.server.Printed(), l => l.StartsWith("send ") && l.Contains(" OBJECT_DESTROY ") && l.EndsWith(" -1 0"));
+        game.frames(1);
+        Assert.False(bob.printed("Exception"));
     }
 }

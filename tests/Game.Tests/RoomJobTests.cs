@@ -39,8 +39,10 @@ public class RoomJobTests
         Transform player = GameConsole.find("World/Board/Player(Clone)").transform;
         Vector3 start = player.position;
         float turn = player.rotation.eulerAngles.y;
+        Transform rig = GameConsole.find("World/CameraRig").transform;
         game.run("key RightArrow 0.4");
         game.frames(1);
+        Assert.True(Vector3.Distance(rig.position, player.position) < Vector3.Distance(rig.position, start));
         Assert.Contains(game.server.Received(), c => c.type == Proto.DIRECTION_CHANGE && c.body[1] == Proto.RIGHT);
         Assert.True(Vector3.Distance(start, player.position) > 0.5f);
         Assert.NotEqual(turn, player.rotation.eulerAngles.y);

@@ -2,6 +2,7 @@
 // objects the scripts find, puts every handler on them, fills the serialized fields with prefabs
 // (kept inactive under a hidden holder) and wires the buttons to the handlers' public methods.
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using TMPro;
 using UnityEngine;
@@ -272,7 +273,13 @@ public static class SceneBuilder
     private static Transform boardPrefab<T>(string name) where T : GameObjectHandler
     {
         Transform origin = prefab(name, true);
-        origin.gameObject.AddComponent<T>();
+        T handler = origin.gameObject.AddComponent<T>();
+        // Blank sounds for the clips the scene would assign (bomb plant and boom, player voices, ...).
+        foreach (FieldInfo field in typeof(T).GetFields())
+        {
+            if (field.FieldType == typeof(AudioClip)) { field.SetValue(handler, new AudioClip()); }
+            if (field.FieldType == typeof(List<AudioClip>)) { field.SetValue(handler, new List<AudioClip> { new AudioClip(), new AudioClip() }); }
+        }
         return origin;
     }
 

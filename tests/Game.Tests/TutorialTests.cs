@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -66,5 +68,57 @@ public class TutorialTests
         game.until(() => game.server.rooms.Any(r => r.mode == GameServer.Proto.CLASSIC && r.users.Count == 1), 5);
         Assert.Equal(1, PlayerPrefs.GetInt(PersistenceHandler.KEY_TUTORIAL_COMPLETED));
         Assert.True(game.logged("tutorialMenuClosed"));
+    }
+
+    private static object call(TutorialGameModeHandler handler, string name, params object[] args)
+    {
+        return typeof(TutorialGameModeHandler).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(handler, args);
+    }
+
+    private static T field<T>(TutorialGameModeHandler handler, string name)
+    {
+        return (T) typeof(TutorialGameModeHandler).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(handler);
+    }
+
+    [Fact]
+    public void GuideLineSnakesAcrossThePathRowsAndStopsAtTheFirstGap()
+    {
+        TutorialGameModeHandler handler = new GameObject("Tutorial").AddComponent<TutorialGameModeHandler>();
+        Vector3[] line = null;
+        TutorialGameModeHandler.moveTutorialLineUpdate update = positions => line = positions;
+        TutorialGameModeHandler.onMoveTutorialLineUpdate += update;
+        try
+        {
+            // As the server spawns them: the odd rows first, then the even rows between them.
+            foreach (int i in new[] { 15, 17, 19, 21, 16, 18, 20 })
+            {
+                for (int j = 0; j < 5; j++) { call(handler, "evaluateSpawnedTile", new TileModel(i * 5 + j, Constants.ModelType.TILE, i, j, true, true)); }
+                if (i == 21) { Assert.Equal(5, line.Length); } // row 16 is still missing: the line ends with row 15
+            }
+            Assert.Equal(35, line.Length);
+            Assert.Equal(new Vector3(4.5f, 0.01f, 15.5f), line[4]);  // row 15 left to right,
+            Assert.Equal(new Vector3(4.5f, 0.01f, 16.5f), line[5]);  // row 16 back from the same end,
+            Assert.Equal(new Vector3(0.5f, 0.01f, 17.5f), line[10]); // row 17 from where row 16 ended
+            field<Dictionary<int, List<int>>>(handler, "tutorialTileCoordinates")[16].Remove(2);
+            call(handler, "evaluateTutorialLine");
+            Assert.Equal(7, line.Length); // 15: 0..4, 16: 4, 3; column 1 is not next to 3
+        }
+        finally { TutorialGameModeHandler.onMoveTutorialLineUpdate -= update; }
+    }
+
+    [Fact]
+    public void AverageTimeFoldsEachFinishedTryIntoARunningMean()
+    {
+        TutorialGameModeHandler handler = new GameObject("Tutorial").AddComponent<TutorialGameModeHandler>();
+        Dictionary<Constants.TutorialType, int> attempts = field<Dictionary<Constants.TutorialType, int>>(handler, "completedTutorialTypesAttempts");
+        Dictionary<Constants.TutorialType, float> averages = field<Dictionary<Constants.TutorialType, float>>(handler, "completedTutorialTypesAverageTimes");
+        FieldInfo started = typeof(TutorialGameModeHandler).GetField("currentTutorialTypeTimestamp", BindingFlags.NonPublic | BindingFlags.Instance);
+        started.SetValue(handler, Utils.getTimestamp() - 10f);
+        call(handler, "calculateCurrentTutorialTypeAverageTime", Constants.TutorialType.BOMB);
+        Assert.Equal(0f, averages[Constants.TutorialType.BOMB]); // no try started yet: nothing folded in
+        attempts[Constants.TutorialType.BOMB] = 2;
+        averages[Constants.TutorialType.BOMB] = 4f;
+        call(handler, "calculateCurrentTutorialTypeAverageTime", Constants.TutorialType.BOMB);
+        Assert.Equal(7f, averages[Constants.TutorialType.BOMB], 1); // 4 + (10 - 4) / 2
     }
 }

@@ -10,7 +10,7 @@ public class TutorialTests
     [Fact]
     public void FirstLoginRunsTheTutorialToTheMenuAndYesJoinsAClassicRoom()
     {
-        using Harness game = new Harness(tutorialCompleted: false, server: new GameServer.Server());
+        using Harness game = new Harness(tutorialCompleted: false, server: new GameServer.Server(seed: 1));
         Func<GameServer.Player> me = () => game.server.rooms[0].tutorialUser.player;
         System.Text.StringBuilder seen = new System.Text.StringBuilder(); // every label shown so far
         Func<string> labels = () => seen.Append(game.dump("Canvas/Labels")).ToString();
@@ -39,8 +39,8 @@ public class TutorialTests
         Assert.Equal(2, game.dump("World/Board").Split('\n').Count(l => l.EndsWith("Line(Clone)"))); // the line and the tile marker
         label("BombDesktopTutorialLabel");
         game.run("key Space");
-        label("RunAwayFromBombTutorial");
         walk(28);
+        label("RunAwayFromBombTutorial");
         label("GoToGreenTileTutorialLabel");
         walk(34);
         game.run("key Space");
@@ -86,24 +86,21 @@ public class TutorialTests
         TutorialGameModeHandler handler = new GameObject("Tutorial").AddComponent<TutorialGameModeHandler>();
         Vector3[] line = null;
         TutorialGameModeHandler.moveTutorialLineUpdate update = positions => line = positions;
-        TutorialGameModeHandler.onMoveTutorialLineUpdate += update;
-        try
+        // The only subscriber (an earlier scene's handlers may still be subscribed).
+        typeof(TutorialGameModeHandler).GetField("onMoveTutorialLineUpdate", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, update);
+        // As the server spawns them: the odd rows first, then the even rows between them.
+        foreach (int i in new[] { 15, 17, 19, 21, 16, 18, 20 })
         {
-            // As the server spawns them: the odd rows first, then the even rows between them.
-            foreach (int i in new[] { 15, 17, 19, 21, 16, 18, 20 })
-            {
-                for (int j = 0; j < 5; j++) { call(handler, "evaluateSpawnedTile", new TileModel(i * 5 + j, Constants.ModelType.TILE, i, j, true, true)); }
-                if (i == 21) { Assert.Equal(5, line.Length); } // row 16 is still missing: the line ends with row 15
-            }
-            Assert.Equal(35, line.Length);
-            Assert.Equal(new Vector3(4.5f, 0.01f, 15.5f), line[4]);  // row 15 left to right,
-            Assert.Equal(new Vector3(4.5f, 0.01f, 16.5f), line[5]);  // row 16 back from the same end,
-            Assert.Equal(new Vector3(0.5f, 0.01f, 17.5f), line[10]); // row 17 from where row 16 ended
-            field<Dictionary<int, List<int>>>(handler, "tutorialTileCoordinates")[16].Remove(2);
-            call(handler, "evaluateTutorialLine");
-            Assert.Equal(7, line.Length); // 15: 0..4, 16: 4, 3; column 1 is not next to 3
+            for (int j = 0; j < 5; j++) { call(handler, "evaluateSpawnedTile", new TileModel(i * 5 + j, Constants.ModelType.TILE, i, j, true, true)); }
+            if (i == 21) { Assert.Equal(5, line.Length); } // row 16 is still missing: the line ends with row 15
         }
-        finally { TutorialGameModeHandler.onMoveTutorialLineUpdate -= update; }
+        Assert.Equal(35, line.Length);
+        Assert.Equal(new Vector3(4.5f, 0.01f, 15.5f), line[4]);  // row 15 left to right,
+        Assert.Equal(new Vector3(4.5f, 0.01f, 16.5f), line[5]);  // row 16 back from the same end,
+        Assert.Equal(new Vector3(0.5f, 0.01f, 17.5f), line[10]); // row 17 from where row 16 ended
+        field<Dictionary<int, List<int>>>(handler, "tutorialTileCoordinates")[16].Remove(2);
+        call(handler, "evaluateTutorialLine");
+        Assert.Equal(7, line.Length); // 15: 0..4, 16: 4, 3; column 1 is not next to 3
     }
 
     [Fact]

@@ -67,7 +67,7 @@ public class TutorialTests
         game.run("click YesButton");
         game.until(() => game.server.rooms.Any(r => r.mode == GameServer.Proto.CLASSIC && r.users.Count == 1), 5);
         Assert.Equal(1, PlayerPrefs.GetInt(PersistenceHandler.KEY_TUTORIAL_COMPLETED));
-        Assert.True(game.logged("tutorialMenuClosed"));
+        Assert.True(game.logged("tutorialStarted") && game.logged("tutorialMenuOpened") && game.logged("tutorialMenuClosed"));
     }
 
     private static object call(TutorialGameModeHandler handler, string name, params object[] args)

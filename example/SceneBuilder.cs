@@ -102,6 +102,7 @@ public static class SceneBuilder
 
         GameObject hud = panel(canvas, "HUD");
         HUDHandler hudHandler = hud.AddComponent<HUDHandler>();
+        sounds(hudHandler);
         hudHandler.hitpointsBarOrigin = hitpointsBar(prefab("HitpointsBar", false));
         hudHandler.ghostBarOrigin = prefab("GhostBar", true);
         timer(hudHandler.ghostBarOrigin, "Timer").SetActive(false);
@@ -272,8 +273,18 @@ public static class SceneBuilder
     private static Transform boardPrefab<T>(string name) where T : GameObjectHandler
     {
         Transform origin = prefab(name, true);
-        origin.gameObject.AddComponent<T>();
+        sounds(origin.gameObject.AddComponent<T>());
         return origin;
+    }
+
+    /// <summary>Blank sounds in a handler's clip fields (two in each clip list), as the scene's assets would fill them.</summary>
+    private static void sounds(Component handler)
+    {
+        foreach (FieldInfo field in handler.GetType().GetFields())
+        {
+            if (field.FieldType == typeof(AudioClip)) { field.SetValue(handler, new AudioClip()); }
+            if (field.FieldType == typeof(System.Collections.Generic.List<AudioClip>)) { field.SetValue(handler, new System.Collections.Generic.List<AudioClip> { new AudioClip(), new AudioClip() }); }
+        }
     }
 
     private static Transform hitpointsBar(Transform bar)

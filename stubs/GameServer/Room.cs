@@ -183,7 +183,11 @@ namespace GameServer
         {
             if (!users.Contains(u)) return;
             Player p = u.player;
-            if (p != null && !p.destroyed) Destroy(p, Proto.DISAPPEARED, -1, u);
+            if (p != null && !p.destroyed)
+            {
+                CheckEnd(p); // a quit that ends the round sends ROOM_END first: the client cuts to no player that has disappeared
+                Destroy(p, Proto.DISAPPEARED, -1, u);
+            }
             Broadcast(new Writer(Proto.USER_QUIT).Int(u.id), null);
             users.Remove(u);
             u.room = null;
@@ -558,14 +562,15 @@ namespace GameServer
         /// <summary>
         /// Classic: ends when it has had two players and at most one is in play (alive or ghost; a
         /// joined user waiting to spawn counts), or when none is. Winner: the one left unless a ghost.
+        /// A leaving player counts as out already.
         /// </summary>
-        public void CheckEnd()
+        public void CheckEnd(Player leaving = null)
         {
             if (ended || mode != Proto.CLASSIC) return;
-            int inPlay = players.Count(p => !p.destroyed) + pendingSpawns;
+            int inPlay = players.Count(p => !p.destroyed && p != leaving) + pendingSpawns;
             if ((players.Count >= 2 && inPlay <= 1) || (players.Count >= 1 && inPlay == 0))
             {
-                Player left = players.FirstOrDefault(p => !p.destroyed);
+                Player left = players.FirstOrDefault(p => !p.destroyed && p != leaving);
                 End(left != null && !left.ghost ? left.id : -1);
             }
         }

@@ -41,6 +41,10 @@ public static class SceneBuilder
         buildCanvas(canvas.transform);
         GameObject social = root("Social");
         social.AddComponent<SocialNetworksHandler>();
+        foreach (GameObject o in Scene.roots.ToArray())
+        {
+            foreach (MonoBehaviour handler in o.GetComponentsInChildren<MonoBehaviour>(true)) { sounds(handler); }
+        }
 
         foreach (GameObject o in new GameObject[] { world, network, game, canvas, social }) { o.SetActive(true); }
     }
@@ -273,14 +277,18 @@ public static class SceneBuilder
     private static Transform boardPrefab<T>(string name) where T : GameObjectHandler
     {
         Transform origin = prefab(name, true);
-        T handler = origin.gameObject.AddComponent<T>();
-        // Blank sounds for the clips the scene would assign (bomb plant and boom, player voices, ...).
-        foreach (FieldInfo field in typeof(T).GetFields())
+        origin.gameObject.AddComponent<T>();
+        return origin;
+    }
+
+    /// <summary>Blank sounds in a handler's clip fields (two in each clip list), as the scene's assets would fill them.</summary>
+    private static void sounds(Component handler)
+    {
+        foreach (FieldInfo field in handler.GetType().GetFields())
         {
             if (field.FieldType == typeof(AudioClip)) { field.SetValue(handler, new AudioClip()); }
             if (field.FieldType == typeof(List<AudioClip>)) { field.SetValue(handler, new List<AudioClip> { new AudioClip(), new AudioClip() }); }
         }
-        return origin;
     }
 
     private static Transform hitpointsBar(Transform bar)

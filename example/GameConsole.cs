@@ -117,6 +117,8 @@ public static class GameConsole
         if (texts.Length > 0) { builder.Append(": ").Append(texts[0].text); }
         TMP_InputField[] fields = transform.gameObject.GetComponents<TMP_InputField>();
         if (fields.Length > 0) { builder.Append(": [").Append(fields[0].text).Append("]"); }
+        UnityEngine.UI.Image[] images = transform.gameObject.GetComponents<UnityEngine.UI.Image>();
+        if (images.Length > 0 && images[0].sprite != null) { builder.Append(" <").Append(images[0].sprite.name).Append(">"); }
         builder.Append('\n');
         foreach (Transform child in transform) { dump(child, path + "/" + child.name, builder); }
     }

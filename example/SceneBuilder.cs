@@ -155,6 +155,7 @@ public static class SceneBuilder
         mobileInput.transform.Find("BombPlaceButton/TapHint").gameObject.SetActive(false);
         mobileInput.transform.Find("Joystick/MoveHint").gameObject.AddComponent<MoveHintHandler>();
         mobileInput.transform.Find("Joystick/MoveHint").gameObject.SetActive(false);
+        ((RectTransform) mobileInput.transform.Find("Joystick")).anchorMin = ((RectTransform) mobileInput.transform.Find("Joystick")).anchorMax = Vector2.zero;
         mobileInput.transform.Find("Direction").gameObject.SetActive(false);
 
         GameObject quit = child(canvas, "QuitButton");
@@ -217,6 +218,9 @@ public static class SceneBuilder
         wire(toggle(settings.Find("SoundDisableButton")), mobileHandler.handleSoundDisabled);
         wire(toggle(settings.Find("OrientationReverseButton")), mobileHandler.handleOrientationReversed);
         wire(toggle(settings.Find("BatterySavingButton")), mobileHandler.handleBatterySaving);
+        // The panel's rows from the top, 80 units apart: the restore button's row comes first.
+        string[] rows = { "FacebookButton", "RestorePurchasesButton", "OrientationReverseButton", "SoundDisableButton", "BatterySavingButton" };
+        for (int row = 0; row < rows.Length; row++) { ((RectTransform) settings.Find(rows[row])).anchoredPosition = new Vector2(0, 80 - 80 * row); }
     }
 
     private static GameObject root(string name)
@@ -321,7 +325,9 @@ public static class SceneBuilder
     private static Transform toggle(Transform button)
     {
         button.GetComponent<Button>();
-        button.gameObject.AddComponent<ToggleButton>();
+        ToggleButton toggleButton = button.gameObject.AddComponent<ToggleButton>();
+        toggleButton.enabledSprite = new Sprite { name = button.name + "On" };
+        toggleButton.disabledSprite = new Sprite { name = button.name + "Off" };
         return button;
     }
 

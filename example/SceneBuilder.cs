@@ -218,7 +218,7 @@ public static class SceneBuilder
         wire(toggle(settings.Find("SoundDisableButton")), mobileHandler.handleSoundDisabled);
         wire(toggle(settings.Find("OrientationReverseButton")), mobileHandler.handleOrientationReversed);
         wire(toggle(settings.Find("BatterySavingButton")), mobileHandler.handleBatterySaving);
-        // The panel's rows from the top, 80 units apart: the restore button's row comes first.
+        // The panel's rows from the top, 80 units apart; without the restore button the three below it move up.
         string[] rows = { "FacebookButton", "RestorePurchasesButton", "OrientationReverseButton", "SoundDisableButton", "BatterySavingButton" };
         for (int row = 0; row < rows.Length; row++) { ((RectTransform) settings.Find(rows[row])).anchoredPosition = new Vector2(0, 80 - 80 * row); }
     }

@@ -65,41 +65,42 @@ public class MobileTests
     [Fact]
     public void TouchDragSteersBombButtonPlacesTapSwitchesObservedAndControlsHide()
     {
-        using Harness game = new Harness(RuntimePlatform.Android, server: new GameServer.Server());
-        ExampleProcess bob = game.second("bob"), carol = game.second("carol");
-        game.until(() => carol.printed("current player model found"));
-        game.login("alice");
-        game.until(() => count(game, "current=False") == 1);
-        game.run("touch down 600 300");
-        game.run("touch up 600 300");
-        game.until(() => count(game, "current=False") == 2);
+        using (Harness game = new Harness(RuntimePlatform.Android, server: new GameServer.Server()))
+        {
+            ExampleProcess bob = game.second("bob"), carol = game.second("carol");
+            game.until(() => carol.printed("current player model found"));
+            game.login("alice");
+            game.until(() => count(game, "current=False") == 1);
+            game.run("touch down 600 300");
+            game.run("touch up 600 300");
+            game.until(() => count(game, "current=False") == 2);
 
-        game.until(() => game.logged("current=True"));
-        game.frames(0.6f);
-        Assert.Equal(new Vector2(1210, 70), rect("Canvas/MobileInput/Joystick").anchoredPosition);
-        Assert.Equal(Vector2.zero, rect("Canvas/MobileInput/BombPlaceButton").anchoredPosition);
-        game.run("touch down 600 300");
-        game.run("touch move 603 301");
-        game.frames(0.2f);
-        Assert.DoesNotContain(game.server.Printed(), l => l.Contains("DIRECTION_CHANGE"));
-        Assert.DoesNotContain("Direction", game.dump("Canvas/MobileInput"));
-        game.run("touch move 700 300");
-        game.until(() => game.server.Printed().Exists(l => l.Contains("DIRECTION_CHANGE direction=4")));
-        Assert.Contains("Direction/Plane/Pointer", game.dump("Canvas/MobileInput"));
-        Assert.Equal(new Vector2(700 - 19.2f, 300), rect("Canvas/MobileInput/Joystick").anchoredPosition);
-        game.run("touch up 700 300");
-        game.until(() => game.server.Printed().Exists(l => l.Contains("DIRECTION_CHANGE direction=0")));
-        Assert.DoesNotContain("Direction", game.dump("Canvas/MobileInput"));
-        game.run("click Canvas/MobileInput/BombPlaceButton");
-        game.until(() => game.server.Printed().Exists(l => l.Contains("BOMB_PLACE")));
+            game.until(() => game.logged("current=True"));
+            game.frames(0.6f);
+            Assert.Equal(new Vector2(1210, 70), rect("Canvas/MobileInput/Joystick").anchoredPosition);
+            Assert.Equal(Vector2.zero, rect("Canvas/MobileInput/BombPlaceButton").anchoredPosition);
+            game.run("touch down 600 300");
+            game.run("touch move 603 301");
+            game.frames(0.2f);
+            Assert.DoesNotContain(game.server.Printed(), l => l.Contains("DIRECTION_CHANGE"));
+            Assert.DoesNotContain("Direction", game.dump("Canvas/MobileInput"));
+            game.run("touch move 700 300");
+            game.until(() => game.server.Printed().Exists(l => l.Contains("DIRECTION_CHANGE direction=4")));
+            Assert.Contains("Direction/Plane/Pointer", game.dump("Canvas/MobileInput"));
+            Assert.Equal(new Vector2(700 - 19.2f, 300), rect("Canvas/MobileInput/Joystick").anchoredPosition);
+            game.run("touch up 700 300");
+            game.until(() => game.server.Printed().Exists(l => l.Contains("DIRECTION_CHANGE direction=0")));
+            Assert.DoesNotContain("Direction", game.dump("Canvas/MobileInput"));
+            game.run("click Canvas/MobileInput/BombPlaceButton");
+            game.until(() => game.server.Printed().Exists(l => l.Contains("BOMB_PLACE")));
 
-        bob.Dispose();
-        carol.Dispose();
-        game.until(() => game.logged("ROOM_END") || game.dump("Canvas/Labels").Contains("WinLabel"));
-        game.frames(0.6f);
-        Assert.Equal(-130, rect("Canvas/MobileInput/Joystick").anchoredPosition.y, 1);
-        Assert.Equal(-200, rect("Canvas/MobileInput/BombPlaceButton").anchoredPosition.y, 1);
-        game.Dispose();
+            bob.Dispose();
+            carol.Dispose();
+            game.until(() => game.server.Printed().Exists(l => l.Contains("ROOM_END")));
+            game.frames(0.6f);
+            Assert.Equal(-130, rect("Canvas/MobileInput/Joystick").anchoredPosition.y, 1);
+            Assert.Equal(-200, rect("Canvas/MobileInput/BombPlaceButton").anchoredPosition.y, 1);
+        }
 
         using Harness tutorial = new Harness(RuntimePlatform.Android, tutorialCompleted: false, server: new GameServer.Server());
         tutorial.login("alice");

@@ -8,7 +8,6 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float orthographicSize = 5;
-        public bool orthographic = true;
         public Color backgroundColor = Color.black;
         public float aspect { get { return (float) Screen.width / Screen.height; } }
 
@@ -21,7 +20,6 @@ namespace UnityEngine
                 return cameras.FindAll(c => c.enabled).ToArray();
             }
         }
-        public static Camera main { get { return allCameras.Length > 0 ? allCameras[0] : null; } }
 
         /// <summary>A plain orthographic projection from the camera's transform.</summary>
         public Vector3 WorldToViewportPoint(Vector3 position)
@@ -33,17 +31,11 @@ namespace UnityEngine
             float depth = local.z * Mathf.Cos(rotationX) - local.y * Mathf.Sin(rotationX);
             return new Vector3(0.5f + local.x / (2 * orthographicSize * aspect), 0.5f + up / (2 * orthographicSize), depth);
         }
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 viewport = WorldToViewportPoint(position);
-            return new Vector3(viewport.x * Screen.width, viewport.y * Screen.height, viewport.z);
-        }
     }
 
     public sealed class AudioListener : Behaviour
     {
         public static float volume = 1;
-        public static bool pause;
     }
 
     public class AudioClip : Object
@@ -55,18 +47,11 @@ namespace UnityEngine
     {
         public AudioClip clip;
         public float volume = 1;
-        public float pitch = 1;
         public bool loop;
-        public bool mute;
-        public bool playOnAwake;
         public bool isPlaying { get; private set; }
-        public float time;
 
         public void Play() { isPlaying = true; }
         public void Stop() { isPlaying = false; }
-        public void Pause() { isPlaying = false; }
-        public void PlayOneShot(AudioClip clip) { }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 
     public class Material : Object
@@ -80,8 +65,6 @@ namespace UnityEngine
     }
 
     public class Sprite : Object { }
-
-    public class Texture : Object { }
 
     public class Renderer : Component
     {
@@ -99,7 +82,6 @@ namespace UnityEngine
             }
             set { ownMaterial = value; }
         }
-        public Material[] materials { get { return new Material[] { material }; } }
     }
 
     public class MeshRenderer : Renderer { }
@@ -128,25 +110,19 @@ namespace UnityEngine
         public Vector3[] positions = new Vector3[0];
         public float startWidth;
         public float endWidth;
-        public Color startColor;
-        public Color endColor;
 
         public void SetPositions(Vector3[] newPositions) { positions = (Vector3[]) newPositions.Clone(); positionCount = positions.Length; }
-        public void SetPosition(int index, Vector3 position) { positions[index] = position; }
     }
 
     public class Animator : Behaviour
     {
         public Dictionary<string, object> parameters = new Dictionary<string, object>();
         public RuntimeAnimatorController runtimeAnimatorController = new RuntimeAnimatorController();
-        public float speed = 1;
 
         public void SetTrigger(string name) { parameters[name] = true; }
-        public void ResetTrigger(string name) { parameters.Remove(name); }
         public void SetBool(string name, bool value) { parameters[name] = value; }
         public void SetInteger(string name, int value) { parameters[name] = value; }
         public void SetFloat(string name, float value) { parameters[name] = value; }
-        public void Play(string stateName) { parameters["state"] = stateName; }
     }
 
     public class ParticleSystem : Component
@@ -157,14 +133,11 @@ namespace UnityEngine
 
         public void Play() { isPlaying = true; }
         public void Stop() { isPlaying = false; }
-        public void Clear() { }
 
         public class MainModule
         {
             public float duration;
             public MinMaxCurve startLifetime;
-            public MinMaxGradient startColor;
-            public bool loop;
         }
 
         public struct ShapeModule
@@ -179,11 +152,5 @@ namespace UnityEngine
             public static implicit operator MinMaxCurve(float constant) { return new MinMaxCurve(constant); }
         }
 
-        public struct MinMaxGradient
-        {
-            public Color color;
-            public MinMaxGradient(Color color) { this.color = color; }
-            public static implicit operator MinMaxGradient(Color color) { return new MinMaxGradient(color); }
-        }
     }
 }

@@ -30,8 +30,6 @@ namespace UnityEngine
         public override string ToString() { return name + " (" + GetType().Name + ")"; }
 
         public static void Destroy(Object obj, float t = 0f) { if (!isNull(obj)) { PlayerLoop.scheduleDestroy(obj, t); } }
-        public static void DestroyImmediate(Object obj) { if (!isNull(obj)) { PlayerLoop.destroyNow(obj); } }
-        public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object { return Cloner.instantiate(original, null, false, Vector3.zero, Quaternion.identity); }
         public static T Instantiate<T>(T original, Transform parent) where T : Object { return Cloner.instantiate(original, parent, false, Vector3.zero, Quaternion.identity); }
@@ -55,9 +53,6 @@ namespace UnityEngine
         [NonSerialized] internal bool activeFlag = true;
         [NonSerialized] private readonly Transform ownTransform;
 
-        public string tag = "Untagged";
-        public int layer;
-
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
@@ -72,7 +67,6 @@ namespace UnityEngine
         public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return activeFlag; } }
         public bool activeInHierarchy { get { return activeFlag && (ownTransform.parent == null || ownTransform.parent.gameObject.activeInHierarchy); } }
-        public bool CompareTag(string value) { return tag == value; }
 
         public void SetActive(bool value)
         {
@@ -133,39 +127,6 @@ namespace UnityEngine
             found.AddRange(gameObject.GetComponents<T>());
             foreach (Transform child in gameObject.transform.children.ToArray()) { collect(child.gameObject, includeInactive, found); }
         }
-
-        /// <summary>Finds an active object by name or by a path from a root, as the engine does.</summary>
-        public static GameObject Find(string name)
-        {
-            string[] parts = name.TrimStart('/').Split('/');
-            foreach (GameObject root in Scene.roots.ToArray())
-            {
-                if (root.destroyed || !root.activeInHierarchy) { continue; }
-                if (parts.Length > 1)
-                {
-                    if (root.name != parts[0]) { continue; }
-                    Transform found = root.transform.findExisting(string.Join("/", parts, 1, parts.Length - 1));
-                    if (found != null && found.gameObject.activeInHierarchy) { return found.gameObject; }
-                }
-                else
-                {
-                    Transform found = findByName(root.transform, name);
-                    if (found != null) { return found.gameObject; }
-                }
-            }
-            return null;
-        }
-        private static Transform findByName(Transform transform, string name)
-        {
-            if (!transform.gameObject.activeInHierarchy) { return null; }
-            if (transform.name == name) { return transform; }
-            foreach (Transform child in transform.children.ToArray())
-            {
-                Transform found = findByName(child, name);
-                if (found != null) { return found; }
-            }
-            return null;
-        }
     }
 
     /// <summary>The root objects of the one scene.</summary>
@@ -181,8 +142,6 @@ namespace UnityEngine
         public GameObject gameObject { get { return owner; } }
         public Transform transform { get { return owner.transform; } }
         public override string name { get { return owner.name; } set { owner.name = value; } }
-        public string tag { get { return owner.tag; } set { owner.tag = value; } }
-        public bool CompareTag(string value) { return owner.tag == value; }
 
         public T GetComponent<T>() { return owner.GetComponent<T>(); }
         public Component GetComponent(Type type) { return owner.GetComponent(type); }
@@ -225,16 +184,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) { return Coroutine.start(this, routine); }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.stop(); } }
-        public void StopCoroutine(IEnumerator routine) { Coroutine.stopAll(this, routine); }
-        public void StopAllCoroutines() { Coroutine.stopAll(this, null); }
-        public void Invoke(string methodName, float time) { StartCoroutine(invokeLater(methodName, time)); }
-        private IEnumerator invokeLater(string methodName, float time)
-        {
-            yield return new WaitForSeconds(time);
-            Lifecycle.call(this, methodName);
-        }
-        public static void print(object message) { Debug.Log(message); }
     }
 
     public class Transform : Component, IEnumerable
@@ -246,7 +195,6 @@ namespace UnityEngine
         [NonSerialized] public Vector3 localScale = Vector3.one;
 
         public Transform parent { get { return parentTransform; } set { SetParent(value, true); } }
-        public Transform root { get { return parentTransform == null ? this : parentTransform.root; } }
         public int childCount { get { return children.Count; } }
 
         public void SetParent(Transform newParent) { SetParent(newParent, true); }
@@ -277,9 +225,6 @@ namespace UnityEngine
         public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
         public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
         public Vector3 lossyScale { get { return parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale); } }
-        public Vector3 forward { get { return rotation * Vector3.forward; } }
-        public Vector3 right { get { return rotation * Vector3.right; } }
-        public Vector3 up { get { return Vector3.up; } }
 
         public Vector3 TransformPoint(Vector3 point) { return position + rotation * Vector3.Scale(lossyScale, point); }
         public Vector3 InverseTransformPoint(Vector3 point)
@@ -288,29 +233,6 @@ namespace UnityEngine
             Vector3 scale = lossyScale;
             return new Vector3(scale.x == 0 ? 0 : local.x / scale.x, scale.y == 0 ? 0 : local.y / scale.y, scale.z == 0 ? 0 : local.z / scale.z);
         }
-        public void Translate(Vector3 translation) { localPosition += translation; }
-        public void Rotate(Vector3 eulers) { localRotation = Quaternion.Euler(localRotation.eulerAngles + eulers); }
-        public void Rotate(float x, float y, float z) { Rotate(new Vector3(x, y, z)); }
-        public void LookAt(Vector3 worldPosition)
-        {
-            Vector3 d = worldPosition - position;
-            float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
-            float pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
-            rotation = Quaternion.Euler(pitch, yaw, 0);
-        }
-        public void LookAt(Transform target) { LookAt(target.position); }
-
-        public int GetSiblingIndex() { return parentTransform == null ? Scene.roots.IndexOf(owner) : parentTransform.children.IndexOf(this); }
-        public void SetSiblingIndex(int index)
-        {
-            List<Transform> siblings = parentTransform == null ? null : parentTransform.children;
-            if (siblings == null) { return; }
-            siblings.Remove(this);
-            siblings.Insert(Mathf.Clamp(index, 0, siblings.Count), this);
-        }
-        public void SetAsFirstSibling() { SetSiblingIndex(0); }
-        public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
-        public bool IsChildOf(Transform other) { return this == other || (parentTransform != null && parentTransform.IsChildOf(other)); }
 
         /// <summary>A child the scene leaves out is created on demand, as DESIGN.md asks.</summary>
         public Transform GetChild(int index)
@@ -329,21 +251,6 @@ namespace UnityEngine
                     if (!child.destroyed && child.name == part) { next = child; break; }
                 }
                 current = next ?? current.createChild(part);
-            }
-            return current;
-        }
-        internal Transform findExisting(string path)
-        {
-            Transform current = this;
-            foreach (string part in path.Split('/'))
-            {
-                Transform next = null;
-                foreach (Transform child in current.children)
-                {
-                    if (!child.destroyed && child.name == part) { next = child; break; }
-                }
-                if (next == null) { return null; }
-                current = next;
             }
             return current;
         }
@@ -405,14 +312,6 @@ namespace UnityEngine
                 anchoredPosition += Vector2.Scale(offset, pivot);
             }
         }
-        public void SetSizeWithCurrentAnchors(RectTransform.Axis axis, float size)
-        {
-            Rect p = parentRect;
-            if (axis == Axis.Horizontal) { sizeDelta.x = size - p.width * (anchorMax.x - anchorMin.x); }
-            else { sizeDelta.y = size - p.height * (anchorMax.y - anchorMin.y); }
-        }
-
-        public enum Axis { Horizontal, Vertical }
     }
 
     public class YieldInstruction { }
@@ -421,30 +320,6 @@ namespace UnityEngine
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current { get { return null; } }
-        public bool MoveNext() { return keepWaiting; }
-        public void Reset() { }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting { get { return !predicate(); } }
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting { get { return predicate(); } }
     }
 
     /// <summary>
@@ -634,8 +509,6 @@ namespace UnityEngine
         {
             GameObject copy = new GameObject(source.name);
             copy.activeFlag = source.activeFlag;
-            copy.tag = source.tag;
-            copy.layer = source.layer;
             map[source] = copy;
             map[source.transform] = copy.transform;
             foreach (Component component in source.components)
@@ -708,15 +581,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute { public RequireComponent(Type type) { } }
 }
@@ -735,8 +599,6 @@ namespace UnityEngine.Events
     {
         private List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) { listeners.Add(call); }
-        public void RemoveListener(UnityAction call) { listeners.Remove(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
         public void Invoke() { foreach (UnityAction listener in listeners.ToArray()) { listener(); } }
         internal override UnityEventBase copy() { UnityEvent e = (UnityEvent) MemberwiseClone(); e.listeners = new List<UnityAction>(listeners); return e; }
     }
@@ -745,8 +607,6 @@ namespace UnityEngine.Events
     {
         private List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) { listeners.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) { listeners.Remove(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> listener in listeners.ToArray()) { listener(arg0); } }
         internal override UnityEventBase copy() { UnityEvent<T0> e = (UnityEvent<T0>) MemberwiseClone(); e.listeners = new List<UnityAction<T0>>(listeners); return e; }
     }

@@ -30,15 +30,11 @@ namespace DG.Tweening
         internal bool childCompleted;
         internal Sequence parent;
         internal TweenCallback onComplete;
-        internal TweenCallback onUpdate;
         internal Ease ease = Ease.Unset;
 
         internal abstract void begin();
         internal abstract void apply(float progress);
 
-        public bool IsActive() { return !killed; }
-        public bool IsPlaying() { return !killed; }
-        public float Duration() { return duration; }
 
         public void Kill(bool complete = false)
         {
@@ -53,7 +49,6 @@ namespace DG.Tweening
             killed = true;
         }
 
-        public void Complete() { Kill(true); }
 
         internal void update(float dt)
         {
@@ -87,7 +82,6 @@ namespace DG.Tweening
                 elapsed -= duration;
                 restartLoop();
             }
-            if (onUpdate != null) { onUpdate(); }
         }
 
         private void goTo(float progress)
@@ -110,7 +104,6 @@ namespace DG.Tweening
     public sealed class Sequence : Tween
     {
         internal readonly List<KeyValuePair<float, Tween>> children = new List<KeyValuePair<float, Tween>>();
-        private float lastAppendedAt;
 
         internal void add(float at, Tween tween)
         {
@@ -120,8 +113,7 @@ namespace DG.Tweening
             duration = Math.Max(duration, at + tween.delay + tween.duration * Math.Max(1, tween.loops));
         }
 
-        internal void append(Tween tween) { lastAppendedAt = duration; add(duration, tween); }
-        internal void join(Tween tween) { add(lastAppendedAt, tween); }
+        internal void append(Tween tween) { add(duration, tween); }
 
         internal override void begin() { }
 
@@ -248,13 +240,9 @@ namespace DG.Tweening
         public static T SetEase<T>(this T t, Ease ease) where T : Tween { t.ease = ease; return t; }
         public static T SetLoops<T>(this T t, int loops, LoopType loopType = LoopType.Restart) where T : Tween { t.loops = loops; t.loopType = loopType; return t; }
         public static T SetDelay<T>(this T t, float delay) where T : Tween { t.delay = delay; return t; }
-        public static T SetTarget<T>(this T t, object target) where T : Tween { t.target = target; return t; }
         public static T OnComplete<T>(this T t, TweenCallback action) where T : Tween { t.onComplete = action; return t; }
-        public static T OnUpdate<T>(this T t, TweenCallback action) where T : Tween { t.onUpdate = action; return t; }
         public static Sequence Append(this Sequence s, Tween t) { s.append(t); return s; }
-        public static Sequence Join(this Sequence s, Tween t) { s.join(t); return s; }
         public static Sequence Insert(this Sequence s, float atPosition, Tween t) { s.add(atPosition, t); return s; }
-        public static Sequence AppendInterval(this Sequence s, float interval) { s.duration += interval; return s; }
     }
 
     public static class ShortcutExtensions
@@ -269,7 +257,6 @@ namespace DG.Tweening
             Vector3 start = Vector3.zero;
             return DOTween.create(target, duration, () => start = target.localScale, p => target.localScale = start + (endValue - start) * p);
         }
-        public static Tweener DOScale(this Transform target, float endValue, float duration) { return DOScale(target, Vector3.one * endValue, duration); }
         public static Tweener DOMoveY(this Transform target, float endValue, float duration, bool snapping = false)
         {
             float start = 0;

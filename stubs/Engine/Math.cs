@@ -21,8 +21,6 @@ namespace UnityEngine
         {
             return vector.magnitude > maxLength ? vector.normalized * maxLength : vector;
         }
-        public static float Distance(Vector2 a, Vector2 b) { return (a - b).magnitude; }
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public static Vector2 Scale(Vector2 a, Vector2 b) { return new Vector2(a.x * b.x, a.y * b.y); }
 
         public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }
@@ -52,13 +50,10 @@ namespace UnityEngine
         public static Vector3 zero { get { return new Vector3(0, 0, 0); } }
         public static Vector3 one { get { return new Vector3(1, 1, 1); } }
         public static Vector3 up { get { return new Vector3(0, 1, 0); } }
-        public static Vector3 forward { get { return new Vector3(0, 0, 1); } }
-        public static Vector3 right { get { return new Vector3(1, 0, 0); } }
         public float magnitude { get { return (float) Math.Sqrt(x * x + y * y + z * z); } }
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
 
         public static float Distance(Vector3 a, Vector3 b) { return (a - b).magnitude; }
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public static Vector3 Scale(Vector3 a, Vector3 b) { return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z); }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
@@ -83,12 +78,6 @@ namespace UnityEngine
         public static Quaternion Euler(Vector3 euler) { return new Quaternion { eulerAngles = new Vector3(Mathf.Repeat(euler.x, 360), Mathf.Repeat(euler.y, 360), Mathf.Repeat(euler.z, 360)) }; }
         public static Quaternion Euler(float x, float y, float z) { return Euler(new Vector3(x, y, z)); }
         public static Quaternion operator *(Quaternion a, Quaternion b) { return Euler(a.eulerAngles + b.eulerAngles); }
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-        {
-            Vector3 from = a.eulerAngles, to = b.eulerAngles;
-            t = Mathf.Clamp01(t);
-            return Euler(from.x + Mathf.DeltaAngle(from.x, to.x) * t, from.y + Mathf.DeltaAngle(from.y, to.y) * t, from.z + Mathf.DeltaAngle(from.z, to.z) * t);
-        }
         /// <summary>Rotates a vector by the yaw (y) angle, the only rotation the board uses.</summary>
         public static Vector3 operator *(Quaternion q, Vector3 v)
         {
@@ -110,7 +99,6 @@ namespace UnityEngine
 
         public static Color white { get { return new Color(1, 1, 1, 1); } }
         public static Color black { get { return new Color(0, 0, 0, 1); } }
-        public static Color clear { get { return new Color(0, 0, 0, 0); } }
 
         public static Color Lerp(Color a, Color b, float t)
         {
@@ -166,9 +154,6 @@ namespace UnityEngine
         public float height;
 
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public Vector2 size { get { return new Vector2(width, height); } }
-        public Vector2 center { get { return new Vector2(x + width / 2, y + height / 2); } }
-        public bool Contains(Vector2 point) { return point.x >= x && point.x < x + width && point.y >= y && point.y < y + height; }
     }
 
     public static class Mathf
@@ -176,7 +161,6 @@ namespace UnityEngine
         public const float PI = (float) Math.PI;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
-        public const float Infinity = float.PositiveInfinity;
 
         public static float Max(float a, float b) { return a > b ? a : b; }
         public static float Max(params float[] values) { float max = values.Length > 0 ? values[0] : 0; foreach (float v in values) { max = Max(max, v); } return max; }
@@ -185,30 +169,19 @@ namespace UnityEngine
         public static int Min(int a, int b) { return a < b ? a : b; }
         public static float Abs(float f) { return Math.Abs(f); }
         public static int Abs(int i) { return Math.Abs(i); }
-        public static float Atan(float f) { return (float) Math.Atan(f); }
         public static float Atan2(float y, float x) { return (float) Math.Atan2(y, x); }
         public static float Sin(float f) { return (float) Math.Sin(f); }
         public static float Cos(float f) { return (float) Math.Cos(f); }
-        public static float Sqrt(float f) { return (float) Math.Sqrt(f); }
-        public static float Pow(float f, float p) { return (float) Math.Pow(f, p); }
-        public static float Sign(float f) { return f >= 0 ? 1 : -1; }
         public static float Floor(float f) { return (float) Math.Floor(f); }
-        public static int FloorToInt(float f) { return (int) Math.Floor(f); }
-        public static float Ceil(float f) { return (float) Math.Ceiling(f); }
-        public static int CeilToInt(float f) { return (int) Math.Ceiling(f); }
-        public static float Round(float f) { return (float) Math.Round(f, MidpointRounding.ToEven); }
-        public static int RoundToInt(float f) { return (int) Math.Round(f, MidpointRounding.ToEven); }
         public static float Clamp(float value, float min, float max) { return value < min ? min : (value > max ? max : value); }
         public static int Clamp(int value, int min, int max) { return value < min ? min : (value > max ? max : value); }
         public static float Clamp01(float value) { return Clamp(value, 0, 1); }
-        public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
         public static float Repeat(float t, float length) { return Clamp(t - Floor(t / length) * length, 0, length); }
         public static float DeltaAngle(float current, float target)
         {
             float delta = Repeat(target - current, 360f);
             return delta > 180f ? delta - 360f : delta;
         }
-        public static bool Approximately(float a, float b) { return Math.Abs(b - a) < Max(1e-6f * Max(Math.Abs(a), Math.Abs(b)), 1.1e-44f); }
     }
 
     public static class Random
@@ -218,6 +191,5 @@ namespace UnityEngine
         /// <summary>The integer form excludes max, as the engine's does.</summary>
         public static int Range(int min, int max) { lock (random) { return max <= min ? min : random.Next(min, max); } }
         public static float Range(float min, float max) { lock (random) { return min + (float) random.NextDouble() * (max - min); } }
-        public static float value { get { return Range(0f, 1f); } }
     }
 }

@@ -18,9 +18,7 @@ namespace UnityEngine
         private static float lastFrameTime;
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime { get { return deltaTime; } }
         public static float realtimeSinceStartup { get { return PlayerLoop.now; } }
-        public static int frameCount { get { return PlayerLoop.frameCount; } }
 
         internal static void reset() { lastFrameTime = time = PlayerLoop.now; deltaTime = 0; }
         internal static void beginFrame(float now)
@@ -40,7 +38,6 @@ namespace UnityEngine
         public static bool isEditor { get { return false; } }
         public static string version { get { return "1.0"; } }
         public static int targetFrameRate = -1;
-        public static string persistentDataPath { get { return Path.GetTempPath(); } }
 
         public static void Quit() { Debug.Log("application quit"); PlayerLoop.requestQuit(); }
         public static void OpenURL(string url) { Debug.Log("open url " + url); }
@@ -63,8 +60,6 @@ namespace UnityEngine
 
         public static void Log(object message) { logMessage(message == null ? "Null" : message.ToString(), Environment.StackTrace, LogType.Log); }
         public static void LogWarning(object message) { logMessage(message == null ? "Null" : message.ToString(), Environment.StackTrace, LogType.Warning); }
-        public static void LogError(object message) { logMessage(message == null ? "Null" : message.ToString(), Environment.StackTrace, LogType.Error); }
-        public static void LogException(Exception exception) { PlayerLoop.reportException(exception); }
         public static void Break() { Log("debug break"); }
 
         /// <summary>Prints the line; only messages logged on the main thread reach logMessageReceived.</summary>
@@ -122,17 +117,10 @@ namespace UnityEngine
         }
 
         public static bool HasKey(string key) { return values.ContainsKey(key); }
-        public static void DeleteKey(string key) { values.Remove(key); Save(); }
-        public static void DeleteAll() { values.Clear(); Save(); }
         public static int GetInt(string key, int defaultValue = 0)
         {
             JsonElement value;
             return values.TryGetValue(key, out value) && value.ValueKind == JsonValueKind.Number ? value.GetInt32() : defaultValue;
-        }
-        public static float GetFloat(string key, float defaultValue = 0)
-        {
-            JsonElement value;
-            return values.TryGetValue(key, out value) && value.ValueKind == JsonValueKind.Number ? value.GetSingle() : defaultValue;
         }
         public static string GetString(string key, string defaultValue = "")
         {
@@ -140,7 +128,6 @@ namespace UnityEngine
             return values.TryGetValue(key, out value) && value.ValueKind == JsonValueKind.String ? value.GetString() : defaultValue;
         }
         public static void SetInt(string key, int value) { values[key] = JsonSerializer.SerializeToElement(value); Save(); }
-        public static void SetFloat(string key, float value) { values[key] = JsonSerializer.SerializeToElement(value); Save(); }
         public static void SetString(string key, string value) { values[key] = JsonSerializer.SerializeToElement(value); Save(); }
         public static void Save()
         {
@@ -184,8 +171,6 @@ namespace UnityEngine
 
         public static Vector3 mousePosition { get; private set; }
         public static Touch[] touches { get { return currentTouches; } }
-        public static int touchCount { get { return currentTouches.Length; } }
-        public static Touch GetTouch(int index) { return currentTouches[index]; }
 
         public static bool GetKey(KeyCode key) { return held.Contains(key) || down.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return down.Contains(key); }

@@ -7,14 +7,6 @@ namespace UnityEngine
 {
     public sealed class Canvas : Behaviour
     {
-        public float scaleFactor = 1;
-    }
-
-    public sealed class CanvasGroup : Behaviour
-    {
-        public float alpha = 1;
-        public bool interactable = true;
-        public bool blocksRaycasts = true;
     }
 
 }
@@ -32,13 +24,6 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public Sprite sprite;
-        public float fillAmount = 1;
-        public bool preserveAspect;
-    }
-
-    public class Text : MaskableGraphic
-    {
-        public string text = "";
     }
 
     public class Selectable : Behaviour
@@ -129,7 +114,6 @@ namespace TMPro
     {
         public string text = "";
         public float fontSize = 36;
-        public bool enableAutoSizing;
         public float alpha { get { return color.a; } set { UnityEngine.Color c = color; c.a = value; color = c; } }
     }
 
@@ -140,7 +124,6 @@ namespace TMPro
         private string value = "";
         public TMP_Text textComponent;
         public TMP_Text placeholder;
-        public int characterLimit;
         public bool isFocused;
         public OnChangeEvent onValueChanged = new OnChangeEvent();
         public SubmitEvent onEndEdit = new SubmitEvent();

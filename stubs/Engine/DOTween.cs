@@ -308,22 +308,20 @@ namespace DG.Tweening
         }
         public static Tweener DOFade(this UnityEngine.UI.Graphic target, float endValue, float duration)
         {
-            float start = 0;
-            return DOTween.create(target, duration, () => start = target.color.a, p =>
-            {
-                Color color = target.color;
-                color.a = start + (endValue - start) * p;
-                target.color = color;
-            });
+            return fade(target, endValue, duration, () => target.color, color => target.color = color);
         }
         public static Tweener DOFade(this Material target, float endValue, float duration)
         {
+            return fade(target, endValue, duration, () => target.color, color => target.color = color);
+        }
+        private static Tweener fade(object target, float endValue, float duration, Func<Color> get, Action<Color> set)
+        {
             float start = 0;
-            return DOTween.create(target, duration, () => start = target.color.a, p =>
+            return DOTween.create(target, duration, () => start = get().a, p =>
             {
-                Color color = target.color;
+                Color color = get();
                 color.a = start + (endValue - start) * p;
-                target.color = color;
+                set(color);
             });
         }
         public static Tweener DOFade(this AudioSource target, float endValue, float duration)

@@ -128,8 +128,16 @@ namespace TMPro
         public OnChangeEvent onValueChanged = new OnChangeEvent();
         public SubmitEvent onEndEdit = new SubmitEvent();
 
-        /// <summary>Setting text from code raises no listeners; the console's typing does.</summary>
-        public string text { get { return value; } set { this.value = value ?? ""; } }
+        /// <summary>Shown in the text component. Setting it from code raises no listeners; the console's typing does.</summary>
+        public string text
+        {
+            get { return value; }
+            set
+            {
+                this.value = value ?? "";
+                if (textComponent != null) { textComponent.text = this.value; }
+            }
+        }
 
         public void type(string newText)
         {

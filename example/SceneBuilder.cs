@@ -325,7 +325,8 @@ public static class SceneBuilder
         Transform origin = prefab(name, false);
         LabelHandler labelHandler = origin.gameObject.AddComponent<LabelHandler>();
         labelHandler.duration = 2.5f;
-        labelHandler.tutorial = name.Contains("Tutorial");
+        // The powerup labels tell of a picked powerup in any room, so they are not tutorial-only.
+        labelHandler.tutorial = name.Contains("Tutorial") && !name.Contains("Powerup");
         labelHandler.unimportant = name == "WaitingLabel" || name == "DestroyOtherPlayersLabel";
         string placeholders = "";
         foreach (string twoNames in new string[] { "TerminatedLabel", "TurnedIntoGhostLabel", "CameToLifeLabel" }) { if (name == twoNames) { placeholders = " {0} {1}"; } }

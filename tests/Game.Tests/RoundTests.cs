@@ -91,7 +91,7 @@ public class RoundTests
 
         game.run("key DownArrow 0.4");
         game.run("key LeftArrow 2");
-        game.until(() => game.dump("Canvas/Powerups").Contains("Label: x1"));
+        game.until(() => game.dump("Canvas/Powerups").Contains("Label: x1") && Labels().Contains("PowerupTutorialLabel"));
         game.until(() => !game.dump("World/Board").Contains("Powerup(Clone)"), 1); // picked
         Assert.Contains(game.server.Received(), c => c.type == Proto.BOMB_PLACE);
     }

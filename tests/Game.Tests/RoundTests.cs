@@ -117,7 +117,7 @@ public class RoundTests
         game.until(() => models.Count == 1);
         game.frames(0.3f);
         Assert.Equal("1 0 2 1", reach(first)); // up to the edge, down the pillar, left its reach, right the brick
-        Assert.Empty(game.dump("Canvas/BombDanger").Split('\n').Where(l => l.EndsWith("BombDangerBillboard(Clone)")));
+        Assert.DoesNotContain(game.dump("Canvas/BombDanger").Split('\n'), l => l.EndsWith("BombDangerBillboard(Clone)"));
 
         Bomb second = Server(game, () => room.AddBomb(3, 1, alice)); // on the first one's left arm
         game.until(() => models.Count == 2);

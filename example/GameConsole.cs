@@ -100,7 +100,11 @@ public static class GameConsole
         return null;
     }
 
-    /// <summary>The active objects with their texts, one a line, indented by depth.</summary>
+    /// <summary>
+    /// The active objects with their texts, one a line: outside the Canvas with the world position
+    /// and yaw, under it with the anchored position where that isn't (0, 0); an Image that isn't
+    /// opaque white with its colour.
+    /// </summary>
     public static string dump(Transform start)
     {
         StringBuilder builder = new StringBuilder();
@@ -119,8 +123,29 @@ public static class GameConsole
         if (fields.Length > 0) { builder.Append(": [").Append(fields[0].text).Append("]"); }
         UnityEngine.UI.Image[] images = transform.gameObject.GetComponents<UnityEngine.UI.Image>();
         if (images.Length > 0 && images[0].sprite != null) { builder.Append(" <").Append(images[0].sprite.name).Append(">"); }
+        if (path.Split('/')[0] != "Canvas")
+        {
+            Vector3 position = transform.position;
+            builder.Append(" at ").Append(numbers(position.x, position.y, position.z)).Append(" yaw ").Append(transform.eulerAngles.y.ToString("F0", CultureInfo.InvariantCulture));
+        }
+        else if (((RectTransform) transform).anchoredPosition != Vector2.zero)
+        {
+            Vector2 anchored = ((RectTransform) transform).anchoredPosition;
+            builder.Append(" at ").Append(numbers(anchored.x, anchored.y));
+        }
+        if (images.Length > 0 && images[0].color != Color.white)
+        {
+            Color32 color = images[0].color;
+            builder.Append(" #").Append(color.r.ToString("X2")).Append(color.g.ToString("X2")).Append(color.b.ToString("X2")).Append(color.a.ToString("X2"));
+        }
         builder.Append('\n');
         foreach (Transform child in transform) { dump(child, path + "/" + child.name, builder); }
+    }
+
+    /// <summary>Numbers as the screen shows them: "(x, y[, z])", one decimal.</summary>
+    private static string numbers(params float[] values)
+    {
+        return "(" + string.Join(", ", Array.ConvertAll(values, value => value.ToString("F1", CultureInfo.InvariantCulture))) + ")";
     }
 
     private static string path(Transform transform)

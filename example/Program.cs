@@ -1,5 +1,6 @@
 // The example start: reads the settings, builds the scene, then runs frames at about 60 a second
-// (or the game's target frame rate) while it reads console commands from stdin.
+// (or the game's target frame rate, and at most --fps as a slower device runs) while it reads
+// console commands from stdin.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -13,6 +14,7 @@ public static class Program
     {
         string host = "localhost", prefs = "game.prefs.json";
         RuntimePlatform platform = RuntimePlatform.LinuxPlayer;
+        int fps = 0;
         for (int i = 0; i + 1 < args.Length; i += 2)
         {
             switch (args[i])
@@ -20,6 +22,7 @@ public static class Program
                 case "--host": host = args[i + 1]; break;
                 case "--platform": platform = (RuntimePlatform) Enum.Parse(typeof(RuntimePlatform), args[i + 1], true); break;
                 case "--prefs": prefs = args[i + 1]; break;
+                case "--fps": fps = int.Parse(args[i + 1]); break;
                 default: throw new ArgumentException("unknown setting " + args[i]);
             }
         }
@@ -59,7 +62,7 @@ public static class Program
             }
             GameConsole.releaseKeys();
             PlayerLoop.runFrame();
-            double period = 1.0 / (Application.targetFrameRate > 0 ? Application.targetFrameRate : 60);
+            double period = Math.Max(1.0 / (Application.targetFrameRate > 0 ? Application.targetFrameRate : 60), fps > 0 ? 1.0 / fps : 0);
             nextFrame = Math.Max(nextFrame + period, clock.Elapsed.TotalSeconds - period);
             double rest = nextFrame - clock.Elapsed.TotalSeconds;
             if (rest > 0) { Thread.Sleep(TimeSpan.FromSeconds(rest)); }

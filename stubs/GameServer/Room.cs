@@ -1,6 +1,9 @@
-// The stand-in game server: one room and its rules (shared/PROTOCOL.md "Stand-in server rules" and the
-// tutorial issue). Every decision is computed from what the users send and the board. Not thread-safe
-// by itself: the Server calls it under its lock; tests call it directly and drive time with Tick(dt).
+// The stand-in game server: one room and its rules. A classic room: an 11x11 board, spawns on free
+// corners, movement, bombs and flames, bricks and powerups, damage, ghosts, health, overtime's falling
+// rings and the round's end. A tutorial room: a 5-column corridor whose rows, bricks and foe appear
+// as the player walks down it. Every decision is computed from what the users send and the board.
+// Not thread-safe by itself: the Server calls it under its lock; tests call it directly and drive
+// time with Tick(dt).
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -50,6 +50,9 @@ public class Harness : IDisposable
 
     public string dump(string path = null) { return GameConsole.dump(path == null ? null : GameConsole.find(path).transform); }
 
+    /// <summary>The paths of the objects that dump lists, without their texts and screen values.</summary>
+    public string[] paths(string path) { return Array.ConvertAll(dump(path).Split('\n'), l => l.Split(':', ' ')[0]); }
+
     public bool logged(string text)
     {
         lock (lines) { return lines.Exists(l => l.Contains(text)); }

@@ -28,8 +28,8 @@ public class MobileTests
         game.run("click SettingsButton");
         game.frames(0.6f);
         Assert.Equal(0, rect("SettingsContainer").anchoredPosition.x);
-        Assert.Contains("MobileContainer/SettingsCloseButton\n", game.dump("Canvas/MainMenu"));
-        Assert.DoesNotContain("MobileContainer/SettingsButton\n", game.dump("Canvas/MainMenu"));
+        Assert.Contains(game.paths("Canvas/MainMenu"), l => l.EndsWith("MobileContainer/SettingsCloseButton"));
+        Assert.DoesNotContain(game.paths("Canvas/MainMenu"), l => l.EndsWith("MobileContainer/SettingsButton"));
 
         foreach (string button in new string[] { "SoundDisableButton", "OrientationReverseButton", "BatterySavingButton" }) { game.run("click " + button); }
         game.frames(0.1f);

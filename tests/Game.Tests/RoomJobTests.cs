@@ -73,7 +73,7 @@ public class RoomJobTests
         using Harness game = new Harness(server: new Server());
         ExampleProcess bob = game.second("bob");
         game.login();
-        game.until(() => game.dump("World/Board").Split('\n').Count(l => l.EndsWith("/Player(Clone)")) == 2);
+        game.until(() => game.paths("World/Board").Count(l => l.EndsWith("/Player(Clone)")) == 2);
         game.run("click Canvas/QuitButton");
         game.until(() => GameConsole.find("Canvas/MainMenu").activeSelf);
         Assert.True(received(game, Proto.ROOM_QUIT));

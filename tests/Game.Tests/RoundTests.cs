@@ -117,13 +117,13 @@ public class RoundTests
         game.until(() => models.Count == 1);
         game.frames(0.3f);
         Assert.Equal("1 0 2 1", reach(first)); // up to the edge, down the pillar, left its reach, right the brick
-        Assert.DoesNotContain(game.dump("Canvas/BombDanger").Split('\n'), l => l.EndsWith("BombDangerBillboard(Clone)"));
+        Assert.DoesNotContain(game.paths("Canvas/BombDanger"), l => l.EndsWith("BombDangerBillboard(Clone)"));
 
         Bomb second = Server(game, () => room.AddBomb(3, 1, alice)); // on the first one's left arm
         game.until(() => models.Count == 2);
         game.frames(0.1f);
         Assert.Same(models[(int) first.id], Field(models[(int) second.id], "previous"));
-        Assert.Equal(2, game.dump("Canvas/BombDanger").Split('\n').Count(l => l.EndsWith("BombDangerBillboard(Clone)")));
+        Assert.Equal(2, game.paths("Canvas/BombDanger").Count(l => l.EndsWith("BombDangerBillboard(Clone)")));
     }
 
     [Fact]

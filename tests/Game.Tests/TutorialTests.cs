@@ -36,7 +36,7 @@ public class TutorialTests
         Assert.Equal(35, GameConsole.find("World/Board/Line(Clone)").GetComponent<LineRenderer>().positionCount); // rows 15..21
         walk(32);
         Assert.True(game.logged("tutorialCompleted move"));
-        Assert.Equal(2, game.dump("World/Board").Split('\n').Count(l => l.EndsWith("Line(Clone)"))); // the line and the tile marker
+        Assert.Equal(2, game.paths("World/Board").Count(l => l.EndsWith("Line(Clone)"))); // the line and the tile marker
         label("BombDesktopTutorialLabel");
         game.run("key Space");
         walk(28);

@@ -105,10 +105,12 @@ public class DefaultCommunicationHandler : AbstractCommunicationHandler
             invalidCommandLength = true;
             return;
         }
+        // A read that continues a short one carries the bytes already in the buffer as its state.
+        byteCount += result.AsyncState == null ? 0 : (int) result.AsyncState;
         if (byteCount < commandLengthByteArraySize)
         {
-            // A short read continues into the rest of the 2-byte length buffer at the same offset.
-            tcpClient.GetStream().BeginRead(currentCommandLengthBytes, byteCount, commandLengthByteArraySize - byteCount, readCurrentCommandLength, null);
+            // A short read continues into the rest of the 2-byte length buffer after the bytes it has.
+            tcpClient.GetStream().BeginRead(currentCommandLengthBytes, byteCount, commandLengthByteArraySize - byteCount, readCurrentCommandLength, byteCount);
         } else {
             currentCommandLength = BitConverter.ToInt16(currentCommandLengthBytes, 0);
             // A bad length stops the read chain; Update drops the connection on its next frame.

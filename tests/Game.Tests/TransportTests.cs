@@ -1,5 +1,6 @@
 // Issue 9, the browser transport: the job over WebSocket against the stand-in server, and the rule of
-// BrowserCommunicationHandler's parsing of one WebSocket message into frames.
+// BrowserCommunicationHandler's parsing of one WebSocket message into frames; and the TCP transport's
+// reading of a frame whose length and body arrive in pieces.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -56,5 +57,32 @@ public class TransportTests
         read(new byte[] { 9, 0, 13, 7, 0, 1, 0, 8, 0, 0 });
         Assert.Equal(3, commands.Count);
         Assert.Equal(new[] { Constants.DisconnectReason.DROPPED }, drops);
+    }
+
+    [Fact]
+    public void TcpReadsAFrameWhoseLengthAndBodyArriveInPieces()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        DefaultCommunicationHandler tcp = new GameObject("Tcp").AddComponent<DefaultCommunicationHandler>();
+        typeof(AbstractCommunicationHandler).GetMethod("Start", ANY).Invoke(tcp, null);
+        var client = new System.Net.Sockets.TcpClient();
+        client.Connect(System.Net.IPAddress.Loopback, ((System.Net.IPEndPoint) listener.LocalEndpoint).Port);
+        using var server = listener.AcceptTcpClient();
+        listener.Stop();
+        typeof(DefaultCommunicationHandler).GetField("tcpClient", ANY).SetValue(tcp, client);
+        var commands = new List<string>();
+        typeof(AbstractCommunicationHandler).GetField("onServerCommandReceived", ANY).SetValue(null,
+            (AbstractCommunicationHandler.serverCommandReceived) ((bytes, length) => commands.Add(BitConverter.ToString(bytes, 0, length))));
+        var lengthBytes = (byte[]) typeof(AbstractCommunicationHandler).GetField("currentCommandLengthBytes", ANY).GetValue(tcp);
+        client.GetStream().BeginRead(lengthBytes, 0, 2, (AsyncCallback) Delegate.CreateDelegate(typeof(AsyncCallback), tcp, "readCurrentCommandLength"), null);
+
+        // OBJECT_ACTIVATE 7, then ROOM_OVERTIME, in reads that split the first length and body
+        foreach (byte[] piece in new[] { new byte[] { 3 }, new byte[] { 0, 13 }, new byte[] { 7, 0, 1 }, new byte[] { 0, 8 } })
+        {
+            server.GetStream().Write(piece, 0, piece.Length);
+            System.Threading.Thread.Sleep(100);
+        }
+        Assert.Equal(new[] { "0D-07-00", "08" }, commands);
     }
 }

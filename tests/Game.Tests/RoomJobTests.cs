@@ -76,9 +76,9 @@ public class RoomJobTests
         game.until(() => game.paths("World/Board").Count(l => l.EndsWith("/Player(Clone)")) == 2);
         game.run("click Canvas/QuitButton");
         game.until(() => GameConsole.find("Canvas/MainMenu").activeSelf);
-        Assert.True(received(game, Proto.ROOM_QUIT));
+        game.until(() => received(game, Proto.ROOM_QUIT)); // the menu shows without waiting for the server
         // bob's client is told that alice's player disappeared (DISAPPEARED, no interactor)
-        Assert.Contains(game.server.Printed(), l => l.StartsWith("send ") && l.Contains(" OBJECT_DESTROY ") && l.EndsWith(" -1 0"));
+        game.until(() => game.server.Printed().Any(l => l.StartsWith("send ") && l.Contains(" OBJECT_DESTROY ") && l.EndsWith(" -1 0")));
         game.frames(1);
         Assert.False(bob.printed("Exception"));
     }

@@ -186,7 +186,7 @@ public class RoundTests
         Assert.Contains("Label: next round...", game.dump("Canvas/GameMenu"));
         game.run("click Canvas/GameMenu/MainContainer/CancelButton");
         game.until(() => GameConsole.find("Canvas/MainMenu").activeSelf);
-        Assert.Contains(game.server.Received(), c => c.type == Proto.ROOM_QUIT);
+        game.until(() => game.server.Received().Any(c => c.type == Proto.ROOM_QUIT));
     }
 
     [Fact]

@@ -32,9 +32,12 @@ public class AdvertisementHandler : MonoBehaviour
         AbstractCommunicationHandler.onConnectionDropped += handleConnectionDropped;
         androidActivityCallbackHandler = new AndroidActivityCallbackHandler();
         // The Android activity calls back into the proxy so it can ask whether to pause while an
-        // ad is on screen.
-        AndroidJavaClass activityClass = new AndroidJavaClass("com.ralvenor.bomberz.CustomUnityPlayerActivity");
-        activityClass.CallStatic("setCallback", androidActivityCallbackHandler);
+        // ad is on screen; there is no Java class to call on other platforms.
+        if (Application.platform == RuntimePlatform.Android)
+        {
+            AndroidJavaClass activityClass = new AndroidJavaClass("com.ralvenor.bomberz.CustomUnityPlayerActivity");
+            activityClass.CallStatic("setCallback", androidActivityCallbackHandler);
+        }
         // Runs the purchase handler once at start so shouldShowAds matches the stored purchases
         // before any ad can show.
         handlePropertyChanged(PersistenceHandler.KEY_PURCHASES, PersistenceHandler.getPurchases());

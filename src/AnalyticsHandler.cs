@@ -124,6 +124,9 @@ public class AnalyticsHandler : MonoBehaviour
                 break;
             case Constants.ServerCommandType.USER_QUIT:
                 int userId = (int) data;
+                // A quit that comes after the local user's own quit cleared the room users finds no
+                // room to close.
+                if (roomUsersModel == null) break;
                 // Only the local user's quit closes the room; quits by other users are ignored
                 // here.
                 if (userId == roomUsersModel.currentUserModel.id)

@@ -50,8 +50,7 @@ public class BillboardsContainerHandler : MonoBehaviour {
 				break;
 			case Constants.ServerCommandType.USER_QUIT:
 				int leftRoomUserId = (int) data;
-				// This relies on ROOM_USERS having arrived before USER_QUIT, since roomUsersModel
-				// is dereferenced without a null check.
+				if (roomUsersModel == null) break;
 				if (leftRoomUserId == roomUsersModel.currentUserModel.id) {
 					dispose();
 				}

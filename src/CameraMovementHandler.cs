@@ -167,8 +167,8 @@ public class CameraMovementHandler : MonoBehaviour {
 	private void handleServerCommand(Constants.ServerCommandType type, object data) {
 		switch (type) {
 			case Constants.ServerCommandType.USER_QUIT:
-				// Assumes ROOM_USERS arrived before any USER_QUIT.
 				int id = (int) data;
+				if (roomUsersModel == null) break;
 				if (id == roomUsersModel.currentUserModel.id) {
 					dispose();
 				}

@@ -145,7 +145,8 @@ public class ClientCommandEncodeHandler : MonoBehaviour
         {
             return (byte[]) value;
         }
-        if (value is String)
+        // A null has no type to match, so it is taken as a null string.
+        if (value is String || value == null)
         {
             string s = (string) value;
             // Strings go out as ASCII with a short length prefix; a null string is sent as length

@@ -185,9 +185,10 @@ public class GameMenuHandler : MonoBehaviour {
 	    switch (type) {
 	        case Constants.ServerCommandType.USER_QUIT:
 		        var userId = (int) data;
+		        if (roomUsersModel == null) break;
 				
-		        // Assumes ROOM_USERS has already arrived; a quit the user asked for ends in a
-		        // disconnect, any other just drops the room models.
+		        // A quit the user asked for ends in a disconnect, any other just drops the room
+		        // models.
 		        if (userId == roomUsersModel.currentUserModel.id) {
 					if (triggerredQuit) {
 						triggerredQuitTimestamp = Utils.getTimestamp();

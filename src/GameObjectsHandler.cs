@@ -265,8 +265,8 @@ public class GameObjectsHandler : MonoBehaviour
                 break;
             /* Disposes if user recieves USER_QUIT command */
             case Constants.ServerCommandType.USER_QUIT:
-                // This reads roomUsersModel, so ROOM_USERS must have arrived before a USER_QUIT.
                 int userQuitId = (int)data;
+                if (roomUsersModel == null) break;
                 if (userQuitId == roomUsersModel.currentUserModel.id)
                 {
                     dispose();

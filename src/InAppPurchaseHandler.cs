@@ -188,7 +188,8 @@ public class InAppPurchaseHandler : MonoBehaviour, IStoreListener {
     /// </summary>
     private void initializeOverlay() {
         Debug.Log("initialize overlay");
-        if (!background.gameObject.activeSelf) {
+        // A closing overlay (its label already hidden) is opened again like a closed one.
+        if (!background.gameObject.activeSelf || !stateLabel.gameObject.activeSelf) {
             // initialize the various overlay components to have their default state
             background.gameObject.SetActive(true);
             mainContainer.gameObject.SetActive(true);

@@ -46,6 +46,19 @@ public class ModelsUpdateHandler : MonoBehaviour
         handlePropertyChanged(PersistenceHandler.KEY_SOUND_DISABLED, soundDisabled);
     }
 
+    /// <summary>
+    /// Unsubscribing here keeps the static events from calling into a destroyed handler.
+    /// </summary>
+    private void OnDestroy()
+    {
+        ServerCommandDecodeHandler.onCommandReceived -= handleServerCommand;
+        AbstractCommunicationHandler.onConnectionEstablished -= handleConnectionEstablished;
+        AbstractCommunicationHandler.onConnectionDropped -= handleConnectionDropped;
+        PersistenceHandler.onPropertyChanged -= handlePropertyChanged;
+        AbstractInputHandler.onActivePlayerChanged -= handleActivePlayerChanged;
+        TutorialGameModeHandler.onHighlightTutorialObjectToggle -= handleHighlightTutorialObjectToggle;
+    }
+
     private void Update()
     {
         float time = Utils.getTimestamp();
@@ -236,10 +249,10 @@ public class ModelsUpdateHandler : MonoBehaviour
             case Constants.ServerCommandType.USER_QUIT:
             {
                 int userId = (int) data;
+                if (roomUsersModel == null) break;
                 roomUsersModel.users.Remove(userId);
 
-                // When the local user quits, the whole room is disposed. ROOM_USERS must have
-                // arrived earlier, or currentUserModel cannot be read here.
+                // When the local user quits, the whole room is disposed.
                 if (userId == roomUsersModel.currentUserModel.id)
                 {
                     dispose();

@@ -168,6 +168,7 @@ public class StateUpdateHandler : MonoBehaviour
             case Constants.ServerCommandType.USER_QUIT:
             {
                 int userId = (int) data;
+                if (roomUsersModel == null) break;
 
                 if (userId == roomUsersModel.currentUserModel.id)
                 {

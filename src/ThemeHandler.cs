@@ -43,8 +43,8 @@ public class ThemeHandler : MonoBehaviour {
         switch (type) {
             case Constants.ServerCommandType.USER_QUIT:
                 int userId = (int) data;
-                // Relies on ROOM_USERS having arrived first; after dispose, roomUsersModel is null
-                // until the next ROOM_USERS.
+                if (roomUsersModel == null) break;
+                // After dispose, roomUsersModel is null until the next ROOM_USERS.
                 if (userId == roomUsersModel.currentUserModel.id) {
                     fadeAudio(0.35f, 1);
                     dispose();

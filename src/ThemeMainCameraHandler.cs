@@ -30,8 +30,7 @@ public class ThemeMainCameraHandler : MonoBehaviour {
 		switch (type) {
 			case Constants.ServerCommandType.USER_QUIT:
 				int userId = (int)data;
-				// Relies on ROOM_USERS having been received first; otherwise roomUsersModel is
-				// null and this throws.
+				if (roomUsersModel == null) break;
 				if (userId == roomUsersModel.currentUserModel.id) {
 					dispose();
 				}

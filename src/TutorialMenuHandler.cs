@@ -208,8 +208,7 @@ public class TutorialMenuHandler : MonoBehaviour
 				roomUsersModel = (RoomUsersModel)data;
 				break;
 			case Constants.ServerCommandType.USER_QUIT:
-				// Relies on ROOM_USERS having arrived before USER_QUIT; otherwise roomUsersModel
-				// is null here.
+				if (roomUsersModel == null) break;
 				int userId = roomUsersModel.currentUserModel.id;
                 // Joins only after our own quit and only when the menu started it, so other quits
                 // do nothing.

@@ -1,8 +1,9 @@
 // Stand-ins for the outside services the scripts call: the store (UnityEngine.Purchasing), the
 // analytics service (UnityEngine.Analytics), the ads SDK (GoogleMobileAds.Api), the sign-in
 // (GooglePlayGames, UnityEngine.SocialPlatforms, Social), the Android bridge (AndroidJavaClass,
-// AndroidJavaObject, AndroidJavaProxy) and UnityEngine.Assertions. None of them is rebuilt: each
-// answers plainly so the scripts run. The store answers unpaid unless a test's own call says paid.
+// AndroidJavaObject, AndroidJavaProxy; a Java class can't be had off Android) and
+// UnityEngine.Assertions. None of them is rebuilt: each answers plainly so the scripts run. The
+// store answers unpaid unless a test's own call says paid.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -30,7 +31,11 @@ namespace UnityEngine
 
     public class AndroidJavaClass : AndroidJavaObject
     {
-        public AndroidJavaClass(string className) : base(className) { }
+        /// <summary>Off Android there is no Java VM, so the engine fails to find the class.</summary>
+        public AndroidJavaClass(string className) : base(className)
+        {
+            if (Application.platform != RuntimePlatform.Android) { throw new Exception("JNI: no Java VM to find " + className); }
+        }
     }
 
     public class AndroidJavaProxy

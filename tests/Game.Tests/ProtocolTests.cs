@@ -88,7 +88,7 @@ public class ProtocolTests
         var rows = new (string method, object[] args, string printed)[]
         {
             ("writePingData", new object[0], "PING"),
-            ("writeAuthorizeData", new object[] { new UserAuthorizeModel("1.0", "tok", "gp", "gc") }, "AUTHORIZE version=1.0 token=tok googlePlayId=gp gameCenterId=gc"),
+            ("writeAuthorizeData", new object[] { new UserAuthorizeModel("1.0", "tok", "gp", null) }, "AUTHORIZE version=1.0 token=tok googlePlayId=gp gameCenterId="), // no sign-in id: empty
             ("writeRoomJoinData", new object[] { new RoomJoinModel(Constants.GameMode.CLASSIC, "alice") }, "ROOM_JOIN mode=1 username=alice"),
             ("writeRoomQuitData", new object[0], "ROOM_QUIT"),
             ("writeDirectionChangeData", new object[] { Constants.Direction.RIGHT }, "DIRECTION_CHANGE direction=4"),

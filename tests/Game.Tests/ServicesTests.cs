@@ -50,6 +50,7 @@ public class ServicesTests
     [Fact]
     public void InterstitialAfterDeathMutesAndHoldsTheNextRoundCountdown()
     {
+        using (Harness iphone = new Harness(RuntimePlatform.IPhonePlayer)) { Assert.True(iphone.logged("ad loaded")); } // no Android activity there
         using Harness game = new Harness(RuntimePlatform.Android, server: new GameServer.Server(overtimeSeconds: 1f));
         Constants.AD_TRIGGER_PLAY_TIME_SECONDS = 1f;
         game.login();

@@ -49,6 +49,16 @@ public abstract class AbstractInputHandler : MonoBehaviour {
         enabled = false;
     }
     
+    /// <summary>
+    /// Unsubscribing here keeps the static events from calling into a destroyed handler.
+    /// </summary>
+    protected virtual void OnDestroy() {
+        ServerCommandDecodeHandler.onCommandReceived -= handleServerCommand;
+        AbstractCommunicationHandler.onConnectionDropped -= handleConnectionDropped;
+        ModelsUpdateHandler.onActiveModelChanged -= handleActiveModelChanged;
+        TutorialGameModeHandler.onTutorialToggle -= handleTutorialToggle;
+    }
+    
     // use Update for input evaluation (FixedUpdate is called once per physics cycle)
     protected void Update() {
         evaluateInput();
@@ -106,6 +116,7 @@ public abstract class AbstractInputHandler : MonoBehaviour {
             case Constants.ServerCommandType.USER_QUIT:
                 // user == current user has left the room
                 int userId = (int) data;
+                if (roomUsersModel == null) break;
                 if (userId == roomUsersModel.currentUserModel.id) {
                     dispose();
                 }

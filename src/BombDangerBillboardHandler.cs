@@ -59,9 +59,9 @@ public class BombDangerBillboardHandler : AbstractBillboardHandler {
 		RectTransform circleRectTransform = circle.GetComponent<RectTransform>();
 		Vector3 newCircleRotation = circleRectTransform.localRotation.eulerAngles;
 		newCircleRotation.z += 180f;
-		// LocalAxisAdd adds 180° on each loop from the current angle, so the circle spins
+		// Incremental loops add 180° on each loop from the current angle, so the circle spins
 		// continuously instead of snapping back.
-		circleRectTransform.DOLocalRotate(newCircleRotation, 0.85f, RotateMode.LocalAxisAdd).SetLoops(-1);
+		circleRectTransform.DOLocalRotate(newCircleRotation, 0.85f, RotateMode.LocalAxisAdd).SetLoops(-1, LoopType.Incremental);
 		circleRectTransform.DOPunchScale(Vector3.one * 0.15f, 0.5f, 1, 1f).SetLoops(-1);
 
 		RectTransform exclammationMarkRectTransform = exclamationMark.GetComponent<RectTransform>();

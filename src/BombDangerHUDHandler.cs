@@ -143,7 +143,7 @@ public class BombDangerHUDHandler : MonoBehaviour {
 
 	/// <summary>
 	/// Tests whether the segment of each blast arm, with coordinates relative to the player,
-	/// crosses the detection circle. This solves |start + t(end - start)|² = r² for t in (0,1). For
+	/// crosses or lies inside the detection circle. This solves |start + t(end - start)|² = r² for t in (0,1). For
 	/// example, a bomb 3 tiles left with rightReach 3 and r = 2 gives roots inside (0,1), so the
 	/// result is true.
 	/// </summary>
@@ -194,9 +194,10 @@ public class BombDangerHUDHandler : MonoBehaviour {
 			double sqrtDiscriminant = Math.Sqrt(discriminant);
 			double te1 = (-b + sqrtDiscriminant) / (2d * a);
 			double te2 = (-b - sqrtDiscriminant) / (2d * a);
-			// Only crossings strictly inside the segment count. A segment that lies wholly inside
-			// the circle has both roots outside (0,1), so it returns false.
-			if ((0 < te1 && te1 < 1) || (0 < te2 && te2 < 1)) return true;
+			// The segment reaches the circle when the roots' interval overlaps (0,1): a crossing
+			// inside the segment, or a segment that lies wholly inside the circle (te2 <= 0 and
+			// te1 >= 1).
+			if ((0 < te1 && te1 < 1) || (0 < te2 && te2 < 1) || (te2 <= 0 && te1 >= 1)) return true;
 		}
 		return false;
 	}
@@ -375,6 +376,7 @@ public class BombDangerHUDHandler : MonoBehaviour {
 		switch (type) {
 			case Constants.ServerCommandType.USER_QUIT:
 				int leftRoomUserId = (int) data;
+				if (roomUsersModel == null) break;
 				if (leftRoomUserId == roomUsersModel.currentUserModel.id) {
 					dispose();
 				}

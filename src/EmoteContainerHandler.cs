@@ -17,6 +17,13 @@ public class EmoteContainerHandler : MonoBehaviour, IPointerClickHandler {
     }
 
 	/// <summary>
+	/// Unsubscribing here keeps the static event from calling into a destroyed button.
+	/// </summary>
+	private void OnDestroy() {
+		ServerCommandDecodeHandler.onCommandReceived -= handleServerCommand;
+	}
+
+	/// <summary>
 	/// The pressed object must have a child named "Emote" with a BaseEmoteHandler; the event has no
 	/// null check, so at least one subscriber must exist before a click.
 	/// </summary>

@@ -57,6 +57,14 @@ public class FlameSoundHandler : MonoBehaviour {
 	}
 
 	/// <summary>
+	/// Unsubscribing here keeps the static events from calling into a destroyed handler.
+	/// </summary>
+	private void OnDestroy() {
+		ServerCommandDecodeHandler.onCommandReceived -= handleServerCommand;
+		AbstractCommunicationHandler.onConnectionDropped -= handleConnectionDropped;
+	}
+
+	/// <summary>
 	/// A removal list is used because spawnedFlameBurstSounds cannot be changed while it is being
 	/// enumerated.
 	/// </summary>
@@ -171,6 +179,7 @@ public class FlameSoundHandler : MonoBehaviour {
 				break;
 			case Constants.ServerCommandType.USER_QUIT:
 				int id = (int) data;
+				if (roomUsersModel == null) break;
 				if (id == roomUsersModel.currentUserModel.id) {
 					dispose();
 				}

@@ -88,6 +88,7 @@ public class HUDHandler : MonoBehaviour {
                 break;
 	        case Constants.ServerCommandType.USER_QUIT:
 		        var userId = (int) data;
+		        if (roomUsersModel == null) break;
 
 		        if (userId == roomUsersModel.currentUserModel.id)
 					dispose();
@@ -199,13 +200,19 @@ public class HUDHandler : MonoBehaviour {
         // bar.
         mainContainerTargetAnchoredPosition.y += 100;
 
+        // The bars are measured once, at the first layout (still equal, unset positions): a later
+        // layout finds them moved to their hidden positions.
         var topLetterboxRectTransform = topLetterbox.GetComponent<RectTransform>();
-        topLetterboxInitialAnchoredPosition = topLetterboxTargetAnchoredPosition = topLetterboxRectTransform.anchoredPosition;
-        topLetterboxTargetAnchoredPosition.y += 100;
+        if (topLetterboxInitialAnchoredPosition == topLetterboxTargetAnchoredPosition) {
+            topLetterboxInitialAnchoredPosition = topLetterboxTargetAnchoredPosition = topLetterboxRectTransform.anchoredPosition;
+            topLetterboxTargetAnchoredPosition.y += 100;
+        }
 
         var bottomLetterboxRectTransform = bottomLetterbox.GetComponent<RectTransform>();
-        bottomLetterboxInitialAnchoredPosition = bottomLetterboxTargetAnchoredPosition = bottomLetterboxRectTransform.anchoredPosition;
-        bottomLetterboxTargetAnchoredPosition.y -= 100;
+        if (bottomLetterboxInitialAnchoredPosition == bottomLetterboxTargetAnchoredPosition) {
+            bottomLetterboxInitialAnchoredPosition = bottomLetterboxTargetAnchoredPosition = bottomLetterboxRectTransform.anchoredPosition;
+            bottomLetterboxTargetAnchoredPosition.y -= 100;
+        }
 
         // Any visible panel is hidden after a layout change until the next activation shows it.
         toggleMainContainer(false, 0);

@@ -12,6 +12,7 @@ public class HealthHandler : AbstractPowerupHandler
     private float upperY;
     private float previousTargetY;
     private Tweener tweener;
+    private Tweener rotationTweener;
     private static float speed = 1.0f;
 
 
@@ -22,13 +23,19 @@ public class HealthHandler : AbstractPowerupHandler
         // A higher bob peak and a faster spin take effect from activation. The spin eases up to
         // 2.5 over 3 seconds.
         upperY = 0.4f;
-        DOTween.To(x => rotationMultiplier = x, rotationMultiplier, 2.5f, 3.0f);
+        rotationTweener = DOTween.To(x => rotationMultiplier = x, rotationMultiplier, 2.5f, 3.0f);
         changeDirection();
     }
 
 
     public override void release()
     {
+        // The spin tween is killed first, so it cannot raise the reset multiplier again.
+        if (rotationTweener != null)
+        {
+            rotationTweener.Kill();
+            rotationTweener = null;
+        }
         rotationMultiplier = 1.0f;
         // Child 1 is hidden by pick, so it is shown again before the instance is pooled.
         transform.GetChild(1).gameObject.SetActive(true);

@@ -273,7 +273,9 @@ public class LabelsContainerHandler : MonoBehaviour
             currentLabelTimestamp = float.MaxValue;
         }
 
-        // Queued clones are dropped from the list but their GameObjects are not destroyed here.
+        // Queued clones are destroyed along with the list.
+        foreach (Transform label in pendingLabels)
+            Destroy(label.gameObject);
         pendingLabels.Clear();
         users.Clear();
         roomUsersModel = null;
@@ -320,17 +322,18 @@ public class LabelsContainerHandler : MonoBehaviour
                     break;
             }
         }
-        else if (currentLabel != null)
+        else
         {
+            // The flags and the container are reset even when no label is shown.
             bool hasCurrentLabel = false;
 
             switch (tutorialType)
             {
                 case Constants.TutorialType.MOVE:
-                    hasCurrentLabel = (currentLabel.name == moveMobileTutorialLabelOrigin.name) || (currentLabel.name == moveDesktopTutorialLabelOrigin.name);
+                    hasCurrentLabel = currentLabel != null && ((currentLabel.name == moveMobileTutorialLabelOrigin.name) || (currentLabel.name == moveDesktopTutorialLabelOrigin.name));
                     break;
                 case Constants.TutorialType.BOMB:
-                    hasCurrentLabel = (currentLabel.name == bombMobileTutorialLabelOrigin.name) || (currentLabel.name == bombDesktopTutorialLabelOrigin.name);
+                    hasCurrentLabel = currentLabel != null && ((currentLabel.name == bombMobileTutorialLabelOrigin.name) || (currentLabel.name == bombDesktopTutorialLabelOrigin.name));
                     shouldLowerMainContainer = false;
                     moveMainContainer(0);
                     break;
@@ -338,7 +341,7 @@ public class LabelsContainerHandler : MonoBehaviour
                     shouldLowerMainContainer = false;
                     break;
                 case Constants.TutorialType.GHOST:
-                    hasCurrentLabel = (currentLabel.name == ghostTutorialLabelOrigin.name);
+                    hasCurrentLabel = currentLabel != null && (currentLabel.name == ghostTutorialLabelOrigin.name);
                     shouldLowerMainContainer = false;
                     break;
             }
@@ -483,6 +486,7 @@ public class LabelsContainerHandler : MonoBehaviour
 
             case Constants.ServerCommandType.USER_QUIT:
                 int userId = (int)data;
+                if (roomUsersModel == null) break;
 
                 UserModel userQuitModel = users[userId];
 
@@ -651,7 +655,10 @@ public class LabelsContainerHandler : MonoBehaviour
             Transform label = pendingLabels[i];
             LabelHandler labelHandler = label.GetComponent<LabelHandler>();
             if (labelHandler.unimportant)
+            {
                 pendingLabels.RemoveAt(i);
+                Destroy(label.gameObject);
+            }
         }
 
         if (currentLabel != null)

@@ -104,6 +104,13 @@ public class MobileInputContainer : AbstractInputHandler
         handleOrientationReversed(PersistenceHandler.getBooleanProperty(PersistenceHandler.KEY_ORIENTATION_REVERSED, false));
     }
 
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+
+        PersistenceHandler.onPropertyChanged -= handlePropertyChanged;
+    }
+
     protected override void handleActiveModelChanged(BaseModel activeModel)
     {
         base.handleActiveModelChanged(activeModel);
@@ -458,6 +465,7 @@ public class MobileInputContainer : AbstractInputHandler
                     break;
                 }
                 case TouchPhase.Ended:
+                case TouchPhase.Canceled:
                 {
                     diff = Vector2.zero;
                     isMoving = false;

@@ -16,6 +16,10 @@ public class PlayerHandler : GameObjectHandler
     public List<AudioClip> ghostFloatVoiceOrigins;
     private Transform skin;
     private Material skinMaterial;
+    /// <summary>
+    /// The ghost's baked pose that the death particles emit from; destroyed on release.
+    /// </summary>
+    private Mesh ghostDieMesh;
 
     private Animator animator;
     /// <summary>
@@ -81,6 +85,12 @@ public class PlayerHandler : GameObjectHandler
         skin = null;
         skinMaterial = null;
         animator = null;
+
+        if (ghostDieMesh != null)
+        {
+            Destroy(ghostDieMesh);
+            ghostDieMesh = null;
+        }
 
         transform.GetChild(0).gameObject.SetActive(true); //RoundedCylinder
         transform.GetChild(0).GetChild(0).gameObject.SetActive(false); //Ghost skin
@@ -171,10 +181,10 @@ public class PlayerHandler : GameObjectHandler
             });
 
             ParticleSystem outerDiePS = outerDiePSTransform.GetComponent<ParticleSystem>();
-            ParticleSystem innerDiePS = outerDiePSTransform.GetChild(0).GetComponent<ParticleSystem>();
+            ParticleSystem innerDiePS = innerDiePSTransform.GetComponent<ParticleSystem>();
 
             // Baking the skinned mesh makes the particles emit from the ghost's current pose.
-            Mesh mesh = new Mesh();
+            Mesh mesh = ghostDieMesh = new Mesh();
             skin.GetChild(0).GetComponent<SkinnedMeshRenderer>().BakeMesh(mesh);
 
             outerDiePS.Stop();

@@ -33,8 +33,7 @@ public class PowerupsContainerHandler : MonoBehaviour
 
     private void Awake()
     {
-        // Static events hold this instance, and no unsubscription is shown, so handlers keep
-        // firing for as long as the events live.
+        // Static events hold this instance until OnDestroy unsubscribes it.
         ServerCommandDecodeHandler.onCommandReceived += handleServerCommand;
         AbstractCommunicationHandler.onConnectionDropped += handleConnectionDropped;
         ModelsUpdateHandler.onActiveModelChanged += handleActiveModelChanged;
@@ -43,6 +42,14 @@ public class PowerupsContainerHandler : MonoBehaviour
         // Runs once at startup so the anchors and the two slide positions exist before any toggle
         // call; this also starts the panel hidden.
         handleOrientationReversed(PersistenceHandler.getBooleanProperty(PersistenceHandler.KEY_ORIENTATION_REVERSED));
+    }
+
+    private void OnDestroy()
+    {
+        ServerCommandDecodeHandler.onCommandReceived -= handleServerCommand;
+        AbstractCommunicationHandler.onConnectionDropped -= handleConnectionDropped;
+        ModelsUpdateHandler.onActiveModelChanged -= handleActiveModelChanged;
+        PersistenceHandler.onPropertyChanged -= handlePropertyChanged;
     }
 
     /// <summary>
@@ -120,8 +127,7 @@ public class PowerupsContainerHandler : MonoBehaviour
                 break;
             case Constants.ServerCommandType.USER_QUIT: // when the user quits a room normally, it should also dispose without waiting for the serverside to drop the connection
                 int userId = (int)data;
-                // Relies on ROOM_USERS having arrived before USER_QUIT; otherwise roomUsersModel
-                // is null here.
+                if (roomUsersModel == null) break;
                 if (userId == roomUsersModel.currentUserModel.id)
                 {
                     dispose();
@@ -240,12 +246,16 @@ public class PowerupsContainerHandler : MonoBehaviour
             }
         }
 
-        // Outside classic mode the labels still refresh, but the visibility flag is left as
-        // ROOM_STATE set it.
+        // Outside classic mode the panel shows from the player's spawn, whatever the counts.
         if (roomStateModel.gameMode == Constants.GameMode.CLASSIC) // only for classic game mode, turns off visibility if evaluation returns no powerup available
         {
             shouldShowPowerups = hasPowerups;
             toggle(shouldShowPowerups);
+        }
+        else
+        {
+            shouldShowPowerups = true;
+            toggle(true);
         }
     }
 }

@@ -27,6 +27,14 @@ public class QualityAdjustHandler : MonoBehaviour
         handlePropertyChanged(PersistenceHandler.KEY_BATTERY_SAVING_ENABLED, storedBatterySavingEnabled);
     }
 
+    /// <summary>
+    /// Unsubscribing here keeps the static event from calling into a destroyed handler.
+    /// </summary>
+    private void OnDestroy()
+    {
+        PersistenceHandler.onPropertyChanged -= handlePropertyChanged;
+    }
+
     private void Update()
     {
         // -1 means no change is pending. Any pending change blocks sampling until it has been

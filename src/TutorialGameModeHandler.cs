@@ -168,6 +168,8 @@ public class TutorialGameModeHandler : MonoBehaviour
 	{
 		highlightTutorialType = tutorialType;
 		highlightModel = baseModel;
+		// A highlight that does not expire must not keep the expiry of the one it replaces.
+		highlightTutorialTimestamp = float.MaxValue;
 		if (expireable)
 		{
 			highlightTutorialTimestamp = Utils.getTimestamp();
@@ -395,6 +397,7 @@ public class TutorialGameModeHandler : MonoBehaviour
 		case Constants.ServerCommandType.USER_QUIT:
 		{
 			int userId = (int)data;
+			if (roomUsersModel == null) break;
 			// Only the local user's own quit tears the tutorial down.
 			if (userId == roomUsersModel.currentUserModel.id)
 			{

@@ -135,7 +135,8 @@ namespace UnityEngine
                 if (parent != null) { parent.children.Remove(gameObject.transform); } else { Scene.roots.Remove(gameObject); }
                 return;
             }
-            Component component = (Component) obj;
+            Component component = obj as Component;
+            if (component == null) { obj.destroyed = true; return; } // an asset, such as a mesh
             Behaviour behaviour = component as Behaviour;
             if (behaviour != null && behaviour.enableCalled) { behaviour.enableCalled = false; Lifecycle.call(behaviour, "OnDisable"); }
             if (behaviour != null && behaviour.awoken) { Lifecycle.call(behaviour, "OnDestroy"); }

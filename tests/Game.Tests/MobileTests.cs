@@ -11,7 +11,9 @@ public class MobileTests
 {
     private static RectTransform rect(string path) { return (RectTransform) GameConsole.find(path).transform; }
 
-    private static int count(Harness game, string text) { lock (game.lines) { return game.lines.FindAll(l => l.Contains(text)).Count; } }
+    private static int count(Harness game, string text) { lock (game.lines) { return count(game.lines, text); } }
+
+    private static int count(List<string> lines, string text) { return lines.FindAll(l => l.Contains(text)).Count; }
 
     [Fact]
     public void SettingsPanelTogglesFlipAndPersistAfterRestart()
@@ -69,8 +71,12 @@ public class MobileTests
         {
             ExampleProcess bob = game.second("bob"), carol = game.second("carol");
             game.until(() => carol.printed("current player model found"));
+            game.run("click OrientationReverseButton");
+            game.run("click OrientationReverseButton"); // the layout changes and back before the round
             game.login("alice");
             game.until(() => count(game, "current=False") == 1);
+            game.frames(0.6f);
+            Assert.Equal(0, rect("Canvas/HUD/TopLetterbox").anchoredPosition.y, 1); // shown while watching
             game.run("touch down 600 300");
             game.run("touch up 600 300");
             game.until(() => count(game, "current=False") == 2);
@@ -91,6 +97,11 @@ public class MobileTests
             game.run("touch up 700 300");
             game.until(() => game.server.Printed().Exists(l => l.Contains("DIRECTION_CHANGE direction=0")));
             Assert.DoesNotContain("Direction", game.dump("Canvas/MobileInput"));
+            game.run("touch down 600 300");
+            game.run("touch move 700 300");
+            game.until(() => count(game.server.Printed(), "DIRECTION_CHANGE direction=4") == 2);
+            Input.touch(TouchPhase.Canceled, new Vector2(700, 300)); // the system takes the touch away
+            game.until(() => count(game.server.Printed(), "DIRECTION_CHANGE direction=0") == 2);
             game.run("click Canvas/MobileInput/BombPlaceButton");
             game.until(() => game.server.Printed().Exists(l => l.Contains("BOMB_PLACE")));
 

@@ -124,6 +124,9 @@ public class RoundTests
         game.frames(0.1f);
         Assert.Same(models[(int) first.id], Field(models[(int) second.id], "previous"));
         Assert.Equal(2, game.paths("Canvas/BombDanger").Count(l => l.EndsWith("BombDangerBillboard(Clone)")));
+
+        Bomb under = Server(game, () => room.AddBomb(0, 0, alice)); // both arms end on the edge of alice's range
+        game.until(() => models.Contains((int) under.id) && Field(models[(int) under.id], "bombBillboard") != null, 1);
     }
 
     [Fact]

@@ -32,6 +32,7 @@ public class TutorialTests
         label("WelcomeTutorial alice");
         label("IntroTutorial");
         label("MoveDesktopTutorialLabel");
+        game.until(() => ((RectTransform) GameConsole.find("Canvas/Powerups").transform).anchoredPosition.x > 9, 10); // the powerup panel slides in
         game.until(() => game.dump("World/Board").Contains("Line(Clone)"));
         Assert.Equal(35, GameConsole.find("World/Board/Line(Clone)").GetComponent<LineRenderer>().positionCount); // rows 15..21
         walk(32);

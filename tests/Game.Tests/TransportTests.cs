@@ -83,6 +83,7 @@ public class TransportTests
             server.GetStream().Write(piece, 0, piece.Length);
             System.Threading.Thread.Sleep(100);
         }
+        for (int wait = 0; wait < 50 && commands.Count < 2; wait++) { System.Threading.Thread.Sleep(100); } // the reads end on pool threads
         Assert.Equal(new[] { "0D-07-00", "08" }, commands);
     }
 }

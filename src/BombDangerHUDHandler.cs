@@ -143,7 +143,7 @@ public class BombDangerHUDHandler : MonoBehaviour {
 
 	/// <summary>
 	/// Tests whether the segment of each blast arm, with coordinates relative to the player,
-	/// crosses or lies inside the detection circle. This solves |start + t(end - start)|² = r² for t in (0,1). For
+	/// meets the detection circle. This solves |start + t(end - start)|² = r² for t in (0,1). For
 	/// example, a bomb 3 tiles left with rightReach 3 and r = 2 gives roots inside (0,1), so the
 	/// result is true.
 	/// </summary>

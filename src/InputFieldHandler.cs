@@ -60,8 +60,9 @@ public class InputFieldHandler : MonoBehaviour
         // taken as the keyboard height.
         using (AndroidJavaClass unityPlayer = new AndroidJavaClass("com.unity3d.player.UnityPlayer"))
         {
-            AndroidJavaObject rootView = unityPlayer.GetStatic<AndroidJavaObject>("currentActivity").Get<AndroidJavaObject>("mUnityPlayer").Call<AndroidJavaObject>("getView");
-
+            using (AndroidJavaObject activity = unityPlayer.GetStatic<AndroidJavaObject>("currentActivity"))
+            using (AndroidJavaObject player = activity.Get<AndroidJavaObject>("mUnityPlayer"))
+            using (AndroidJavaObject rootView = player.Call<AndroidJavaObject>("getView"))
             using (AndroidJavaObject jo = new AndroidJavaObject("android.graphics.Rect"))
             {
                 rootView.Call("getWindowVisibleDisplayFrame", jo);

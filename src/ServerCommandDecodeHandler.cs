@@ -165,9 +165,9 @@ public class ServerCommandDecodeHandler : MonoBehaviour {
       }
     }
 
-    // Sanity check that the handler consumed the payload; trailing bytes beyond the last one raise
-    // an exception after the command was already queued.
-    if (currentDataIndex < commandLength - 1) {
+    // Sanity check that the handler consumed the payload; any trailing byte raises an exception
+    // after the command was already queued.
+    if (currentDataIndex < commandLength) {
       throw new Exception("command not fully read; type=" + type);
     }
   }

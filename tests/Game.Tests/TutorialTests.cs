@@ -27,6 +27,12 @@ public class TutorialTests
             }
         };
         Action<string> label = text => game.until(() => labels().Contains(text), 12);
+        // Space places a bomb only while a step is on, which starts once the client sees the player on the marked tile.
+        Action bomb = () =>
+        {
+            game.until(() => { lock (game.lines) { return game.lines.FindLastIndex(l => l.StartsWith("tutorial started")) > game.lines.FindLastIndex(l => l.StartsWith("tutorial stopped")); } });
+            game.run("key Space");
+        };
         game.run("type UsernameField alice");
         game.run("click LoginButton");
         label("WelcomeTutorial alice");
@@ -39,12 +45,12 @@ public class TutorialTests
         Assert.True(game.logged("tutorialCompleted move"));
         Assert.Equal(2, game.paths("World/Board").Count(l => l.EndsWith("Line(Clone)"))); // the line and the tile marker
         label("BombDesktopTutorialLabel");
-        game.run("key Space");
+        bomb();
         walk(28);
         label("RunAwayFromBombTutorial");
         label("GoToGreenTileTutorialLabel");
         walk(34);
-        game.run("key Space");
+        bomb();
         walk(30);
         label("ContinueForwardTutorialLabel");
         seen.Clear();
@@ -52,12 +58,12 @@ public class TutorialTests
         game.until(() => game.logged("highlighted type=FOE"));
         label("GoToGreenTileTutorialLabel");
         walk(44);
-        game.run("key Space");
+        bomb();
         walk(40);
         game.until(() => game.logged("tutorialCompleted bomb"));
         label("BombTheOtherPlayerTutorialLabel");
         walk(44);
-        game.run("key Space");
+        bomb();
         walk(40);
         game.until(() => game.logged("tutorialCompleted foe"));
         label("GhostTutorialLabel");

@@ -255,10 +255,10 @@ public class ServerCommandDecodeHandler : MonoBehaviour {
     var objects = new Dictionary<int, BaseModel>();
 
     while (currentDataIndex < commandLength) {
-      var message = readObject(commandBytes, commandLength);
+      var model = readObject(commandBytes, commandLength);
 
       // Add throws on a duplicate object id.
-      objects.Add(message.id, message);
+      objects.Add(model.id, model);
     }
 
     serverCommands.Add(new ServerCommandModel(Constants.ServerCommandType.ROOM_STATE, new RoomStateModel(objects, mode)));
@@ -270,22 +270,22 @@ public class ServerCommandDecodeHandler : MonoBehaviour {
   /// </summary>
   void handleServerRoomUsersCommand(byte[] commandBytes, int commandLength) {
     var users = new Dictionary<int, UserModel>();
-    UserModel user = null;
+    UserModel currentUser = null;
 
     while (currentDataIndex < commandLength) {
-      var message = readUser(commandBytes, commandLength);
+      var user = readUser(commandBytes, commandLength);
 
       var isSelf = BitConverter.ToBoolean(commandBytes, currentDataIndex);
       currentDataIndex++;
 
-      users[message.id] = message;
+      users[user.id] = user;
 
       if (isSelf) {
-        user = message;
+        currentUser = user;
       }
     }
 
-    serverCommands.Add(new ServerCommandModel(Constants.ServerCommandType.ROOM_USERS, new RoomUsersModel(users, user)));
+    serverCommands.Add(new ServerCommandModel(Constants.ServerCommandType.ROOM_USERS, new RoomUsersModel(users, currentUser)));
   }
 
   /// <summary>
@@ -299,7 +299,7 @@ public class ServerCommandDecodeHandler : MonoBehaviour {
   }
 
   /// <summary>
-  /// Each player entry is 13 bytes: id 2, x 4, y 4, facing 1, velocity 1, bomb count 1. The local
+  /// Each player entry is 13 bytes: id 2, x 4, y 4, direction 1, next direction 1, hitpoints 1. The local
   /// receive time is attached for interpolation.
   /// </summary>
   void handleServerStateUpdateCommand(byte[] commandBytes, int commandLength) {
@@ -315,16 +315,16 @@ public class ServerCommandDecodeHandler : MonoBehaviour {
       var yPosition = BitConverter.ToSingle(commandBytes, currentDataIndex);
       currentDataIndex += 4;
 
-      var facingDirection = (Constants.Direction)commandBytes[currentDataIndex];
+      var direction = (Constants.Direction)commandBytes[currentDataIndex];
       currentDataIndex++;
 
-      var velocityDirection = (Constants.Direction)commandBytes[currentDataIndex];
+      var nextDirection = (Constants.Direction)commandBytes[currentDataIndex];
       currentDataIndex++;
 
-      var placedBombCount = (int)commandBytes[currentDataIndex];
+      var hitpoints = (int)commandBytes[currentDataIndex];
       currentDataIndex++;
 
-      playerStates[playerId] = new StateUpdatePlayerModel(xPosition, yPosition, facingDirection, velocityDirection, placedBombCount);
+      playerStates[playerId] = new StateUpdatePlayerModel(xPosition, yPosition, direction, nextDirection, hitpoints);
     }
 
     serverCommands.Add(new ServerCommandModel(Constants.ServerCommandType.STATE_UPDATE, new StateUpdateModel(playerStates, Utils.getTimestamp())));
@@ -337,30 +337,30 @@ public class ServerCommandDecodeHandler : MonoBehaviour {
   }
 
   void handleServerPlayerTurnedGhostCommand(byte[] commandBytes, int commandLength) {
-    var killedId = BitConverter.ToInt16(commandBytes, currentDataIndex);
+    var playerId = BitConverter.ToInt16(commandBytes, currentDataIndex);
     currentDataIndex += 2;
 
-    var killerId = BitConverter.ToInt16(commandBytes, currentDataIndex);
+    var interactorPlayerId = BitConverter.ToInt16(commandBytes, currentDataIndex);
     currentDataIndex += 2;
 
-    var respawnTime = BitConverter.ToSingle(commandBytes, currentDataIndex);
+    var remainingTime = BitConverter.ToSingle(commandBytes, currentDataIndex);
     currentDataIndex += 4;
 
-    var isSelf = BitConverter.ToBoolean(commandBytes, currentDataIndex);
+    var isBlownUp = BitConverter.ToBoolean(commandBytes, currentDataIndex);
     currentDataIndex++;
 
-    serverCommands.Add(new ServerCommandModel(Constants.ServerCommandType.PLAYER_TURNED_GHOST, new PlayerTurnedGhostModel(killedId, killerId, respawnTime, isSelf)));
+    serverCommands.Add(new ServerCommandModel(Constants.ServerCommandType.PLAYER_TURNED_GHOST, new PlayerTurnedGhostModel(playerId, interactorPlayerId, remainingTime, isBlownUp)));
   }
 
   void handleServerPlayerCameToLifeCommand(byte[] commandBytes, int commandLength) {
     var playerId = BitConverter.ToInt16(commandBytes, currentDataIndex);
     currentDataIndex += 2;
 
-    var callerId = BitConverter.ToInt16(commandBytes, currentDataIndex);
+    var interactorPlayerId = BitConverter.ToInt16(commandBytes, currentDataIndex);
     currentDataIndex += 2;
 
 
-    serverCommands.Add(new ServerCommandModel(Constants.ServerCommandType.PLAYER_CAME_TO_LIFE, new PlayerInteractionModel(playerId, callerId)));
+    serverCommands.Add(new ServerCommandModel(Constants.ServerCommandType.PLAYER_CAME_TO_LIFE, new PlayerInteractionModel(playerId, interactorPlayerId)));
   }
 
   void handleGenericServerEmptyCommand(Constants.ServerCommandType type, byte[] commandBytes, int commandLength) {
@@ -385,26 +385,26 @@ public class ServerCommandDecodeHandler : MonoBehaviour {
     var serverObjectId = BitConverter.ToInt16(commandBytes, currentDataIndex);
     currentDataIndex += 2;
 
-    var playerId = BitConverter.ToInt16(commandBytes, currentDataIndex);
+    var interactorPlayerId = BitConverter.ToInt16(commandBytes, currentDataIndex);
     currentDataIndex += 2;
 
     var destroyType = (Constants.ObjectDestroyType)commandBytes[currentDataIndex];
     currentDataIndex++;
 
-    serverCommands.Add(new ServerCommandModel(Constants.ServerCommandType.OBJECT_DESTROY, new ObjectDestroyModel(serverObjectId, playerId, destroyType)));
+    serverCommands.Add(new ServerCommandModel(Constants.ServerCommandType.OBJECT_DESTROY, new ObjectDestroyModel(serverObjectId, interactorPlayerId, destroyType)));
   }
 
   void handleServerPowerupCountChangeCommand(byte[] commandBytes, int commandLength) {
     var playerId = BitConverter.ToInt16(commandBytes, currentDataIndex);
     currentDataIndex += 2;
 
-    var changeValue = (int)commandBytes[currentDataIndex];
+    var powerupCount = (int)commandBytes[currentDataIndex];
     currentDataIndex++;
 
     var powerupType = (Constants.PowerupType)commandBytes[currentDataIndex];
     currentDataIndex++;
 
-    serverCommands.Add(new ServerCommandModel(Constants.ServerCommandType.POWERUP_COUNT_CHANGE, new PowerupCountChangeModel(playerId, changeValue, powerupType)));
+    serverCommands.Add(new ServerCommandModel(Constants.ServerCommandType.POWERUP_COUNT_CHANGE, new PowerupCountChangeModel(playerId, powerupCount, powerupType)));
   }
 
   /// <summary>
@@ -414,10 +414,10 @@ public class ServerCommandDecodeHandler : MonoBehaviour {
     var userId = BitConverter.ToInt32(commandBytes, currentDataIndex);
     currentDataIndex += 4;
 
-    var emoteType = (int)commandBytes[currentDataIndex];
+    var emoteId = (int)commandBytes[currentDataIndex];
     currentDataIndex++;
 
-    serverCommands.Add(new ServerCommandModel(Constants.ServerCommandType.EMOTE_SEND, new EmoteSendModel(userId, emoteType)));
+    serverCommands.Add(new ServerCommandModel(Constants.ServerCommandType.EMOTE_SEND, new EmoteSendModel(userId, emoteId)));
   }
 
   /// <summary>
@@ -461,20 +461,23 @@ public class ServerCommandDecodeHandler : MonoBehaviour {
     switch (type) {
 
       case Constants.ModelType.TILE:
-        var isVictorious = BitConverter.ToBoolean(commandBytes, currentDataIndex);
+        var isAccessible = BitConverter.ToBoolean(commandBytes, currentDataIndex);
         currentDataIndex++;
 
-        var isBroken = BitConverter.ToBoolean(commandBytes, currentDataIndex);
+        var isTileInactive = BitConverter.ToBoolean(commandBytes, currentDataIndex);
         currentDataIndex++;
 
-        return new TileModel(id, type, row, column, isVictorious, isBroken);
+        return new TileModel(id, type, row, column, isAccessible, isTileInactive);
 
       case Constants.ModelType.BRICK:
 
         return new BaseModel(id, type, row, column);
 
       case Constants.ModelType.PLAYER:
-        var colorIndex = BitConverter.ToInt32(commandBytes, currentDataIndex);
+        var userId = BitConverter.ToInt32(commandBytes, currentDataIndex);
+        currentDataIndex += 4;
+
+        var remainingTime = BitConverter.ToSingle(commandBytes, currentDataIndex);
         currentDataIndex += 4;
 
         var xPosition = BitConverter.ToSingle(commandBytes, currentDataIndex);
@@ -483,59 +486,56 @@ public class ServerCommandDecodeHandler : MonoBehaviour {
         var yPosition = BitConverter.ToSingle(commandBytes, currentDataIndex);
         currentDataIndex += 4;
 
-        var speed = BitConverter.ToSingle(commandBytes, currentDataIndex);
-        currentDataIndex += 4;
-
-        var isAlive = BitConverter.ToBoolean(commandBytes, currentDataIndex);
+        var isGhost = BitConverter.ToBoolean(commandBytes, currentDataIndex);
         currentDataIndex++;
 
-        var isDiagonal = BitConverter.ToBoolean(commandBytes, currentDataIndex);
+        var isPlayerInactive = BitConverter.ToBoolean(commandBytes, currentDataIndex);
         currentDataIndex++;
 
         // One count byte per PowerupType, in enum declaration order; changing PowerupType changes
         // the wire layout.
         var powerups = new Dictionary<Constants.PowerupType, int>();
         foreach (Constants.PowerupType playerPowerupType in Enum.GetValues(typeof(Constants.PowerupType))) {
-          var powerup = commandBytes[currentDataIndex];
+          var powerupCount = commandBytes[currentDataIndex];
           currentDataIndex++;
 
-          powerups[playerPowerupType] = powerup;
+          powerups[playerPowerupType] = powerupCount;
         }
 
-        return new PlayerModel(id, type, row, column, colorIndex, xPosition, yPosition, speed, powerups, isAlive, isDiagonal);
+        return new PlayerModel(id, type, row, column, userId, remainingTime, xPosition, yPosition, powerups, isGhost, isPlayerInactive);
 
       case Constants.ModelType.BOMB:
-        var flameRange = BitConverter.ToInt16(commandBytes, currentDataIndex);
+        var ownerPlayerId = BitConverter.ToInt16(commandBytes, currentDataIndex);
         currentDataIndex += 2;
 
-        return new BombModel(id, type, row, column, flameRange);
+        return new BombModel(id, type, row, column, ownerPlayerId);
 
       case Constants.ModelType.FLAME:
-        var distanceLeft = BitConverter.ToInt16(commandBytes, currentDataIndex);
+        var originFlameId = BitConverter.ToInt16(commandBytes, currentDataIndex);
         currentDataIndex += 2;
 
-        return new FlameModel(id, type, row, column, distanceLeft);
+        return new FlameModel(id, type, row, column, originFlameId);
 
       case Constants.ModelType.POWERUP:
-        var existenceTime = BitConverter.ToSingle(commandBytes, currentDataIndex);
+        var powerupDelayTime = BitConverter.ToSingle(commandBytes, currentDataIndex);
         currentDataIndex += 4;
 
-        var delayTime = BitConverter.ToSingle(commandBytes, currentDataIndex);
+        var originX = BitConverter.ToSingle(commandBytes, currentDataIndex);
         currentDataIndex += 4;
 
-        var lifeTime = BitConverter.ToSingle(commandBytes, currentDataIndex);
+        var originY = BitConverter.ToSingle(commandBytes, currentDataIndex);
         currentDataIndex += 4;
 
         var powerupType = (Constants.PowerupType)commandBytes[currentDataIndex];
         currentDataIndex++;
 
-        return new PowerupModel(id, type, row, column, existenceTime, delayTime, lifeTime, powerupType);
+        return new PowerupModel(id, type, row, column, powerupDelayTime, originX, originY, powerupType);
 
       case Constants.ModelType.HEALTH:
-        var health = BitConverter.ToSingle(commandBytes, currentDataIndex);
+        var healthDelayTime = BitConverter.ToSingle(commandBytes, currentDataIndex);
         currentDataIndex += 4;
 
-        return new BasePowerupModel(id, type, row, column, health);
+        return new BasePowerupModel(id, type, row, column, healthDelayTime);
 
       default:
         throw new Exception("type unknown=" + type);
@@ -543,13 +543,13 @@ public class ServerCommandDecodeHandler : MonoBehaviour {
   }
 
   /// <summary>
-  /// Layout: id 4 bytes, token set 1 byte, one-byte name length, then the ASCII name.
+  /// Layout: id 4 bytes, room user id 1 byte, one-byte name length, then the ASCII name.
   /// </summary>
   UserModel readUser(byte[] commandBytes, int commandLength) {
     var id = BitConverter.ToInt32(commandBytes, currentDataIndex);
     currentDataIndex += 4;
 
-    var tokenSet = (int)commandBytes[currentDataIndex];
+    var roomUserId = (int)commandBytes[currentDataIndex];
     currentDataIndex++;
 
     var nameLength = commandBytes[currentDataIndex];
@@ -560,7 +560,7 @@ public class ServerCommandDecodeHandler : MonoBehaviour {
 
     var name = Encoding.ASCII.GetString(nameBytes);
 
-    return new UserModel(id, tokenSet, name);
+    return new UserModel(id, roomUserId, name);
   }
 
   /// <summary>
@@ -578,10 +578,10 @@ public class ServerCommandDecodeHandler : MonoBehaviour {
       currentDataIndex += identifierLength;
       string identifier = Encoding.ASCII.GetString(identifierBytes);
 
-      var isAdd = BitConverter.ToBoolean(commandBytes, currentDataIndex);
+      var isActive = BitConverter.ToBoolean(commandBytes, currentDataIndex);
       currentDataIndex++;
 
-      var purchase = new PurchaseModel(identifier, isAdd);
+      var purchase = new PurchaseModel(identifier, isActive);
       purchases.Add(purchase);
     }
 

@@ -23,32 +23,31 @@ public abstract class AbstractBillboardHandler : MonoBehaviour
 	protected virtual void Awake()
 	{
 		targetTransform = assignTargetTransform();
-		Camera[] allCameras = Camera.allCameras;
-		foreach (Camera camera in allCameras)
+		foreach (Camera camera in Camera.allCameras)
 		{
-			if (((Object)camera).name == "MainCamera")
+			if (camera.name == "MainCamera")
 			{
 				mainCamera = camera;
 				break;
 			}
 		}
-		targetRectTransform = ((Component)base.transform).GetComponent<RectTransform>();
+		targetRectTransform = transform.GetComponent<RectTransform>();
 		// The HUD size is read only once here, so resizing it later is not picked up.
-		hudRect = ((Component)base.transform.parent).GetComponent<RectTransform>().rect;
+		hudRect = transform.parent.GetComponent<RectTransform>().rect;
 	}
 
 	protected abstract Transform assignTargetTransform();
 
 	protected virtual void Update()
 	{
-		Vector3 vector = ((Component)targetTransform).transform.position;
-		vector += targetOffset;
-		Vector3 vector2 = mainCamera.WorldToViewportPoint(vector);
-		Vector2 vector3 = new Vector2(vector2.x, vector2.y);
-		Vector2 vector4 = putAnchorInsideScreen(vector3);
+		Vector3 position = targetTransform.position;
+		position += targetOffset;
+		Vector3 viewportPoint = mainCamera.WorldToViewportPoint(position);
+		Vector2 anchor = new Vector2(viewportPoint.x, viewportPoint.y);
+		Vector2 anchorInside = putAnchorInsideScreen(anchor);
 		// Subclasses are told whether the clamping had to move the anchor.
-		handlePositionInsideScreen(vector4 == vector3);
-		targetRectTransform.anchorMin = (targetRectTransform.anchorMax = vector4);
+		handlePositionInsideScreen(anchorInside == anchor);
+		targetRectTransform.anchorMin = targetRectTransform.anchorMax = anchorInside;
 	}
 
 	protected virtual void handlePositionInsideScreen(bool inside)

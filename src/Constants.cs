@@ -6,7 +6,7 @@ using UnityEngine;
 public static class Constants {
 
   /// <summary>
-  /// Indexed by a player's colorIndex; eight entries, so valid indices are 0 to 7.
+  /// Indexed by a user's roomUserId; eight entries, so valid indices are 0 to 7.
   /// </summary>
   public static Color32[] playerColors = new Color32[] {
     new Color(0.816f, 0.242f, 0.179f),

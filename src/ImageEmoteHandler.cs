@@ -2,9 +2,9 @@ using UnityEngine;
 using UnityEngine.UI;
 
 public class ImageEmoteHandler : BaseEmoteHandler {
-    public void setRoomUserId(int userInternalId){
+    public void setRoomUserId(int roomUserId){
 		var background = transform.Find("Background").GetComponent<Image>();
-		// userInternalId indexes Constants.playerColors and must be within its range.
-		background.color = (Color)Constants.playerColors[userInternalId];
+		// roomUserId indexes Constants.playerColors and must be within its range.
+		background.color = Constants.playerColors[roomUserId];
     }
 }

@@ -148,8 +148,8 @@ public class BombDangerHUDHandler : MonoBehaviour {
 	/// result is true.
 	/// </summary>
 	private bool calculateIfBombWithinPlayerReach(BombDangerModel bombDangerModel) {
-		double playerXCoordinate = (double) currentPlayerCoordinate.j;
-		double playerYCoordinate = (double) currentPlayerCoordinate.i;
+		double playerXCoordinate = currentPlayerCoordinate.j;
+		double playerYCoordinate = currentPlayerCoordinate.i;
 		for (int i = 0; i <= 1; i++) {
 			double xStart, yStart, xEnd, yEnd;
 			switch (i) {
@@ -157,17 +157,17 @@ public class BombDangerHUDHandler : MonoBehaviour {
 					// An arm with zero length would make a = 0 and divide by zero below, so it is
 					// skipped.
 					if (bombDangerModel.leftReach == 0 && bombDangerModel.rightReach == 0) continue;
-					xStart = (double) bombDangerModel.bombModel.j - bombDangerModel.leftReach;
-					xEnd = (double) bombDangerModel.bombModel.j + bombDangerModel.rightReach;
-					yStart = yEnd = (double) bombDangerModel.bombModel.i;
+					xStart = bombDangerModel.bombModel.j - bombDangerModel.leftReach;
+					xEnd = bombDangerModel.bombModel.j + bombDangerModel.rightReach;
+					yStart = yEnd = bombDangerModel.bombModel.i;
 					break;
 				case 1:
 					if (bombDangerModel.upReach == 0 && bombDangerModel.downReach == 0) continue;
-					xStart = xEnd = (double) bombDangerModel.bombModel.j;
+					xStart = xEnd = bombDangerModel.bombModel.j;
 					// The i axis grows upward here, matching calculateBombReach, where UP adds to
 					// i.
-					yStart = (double) bombDangerModel.bombModel.i + bombDangerModel.upReach;
-					yEnd = (double) bombDangerModel.bombModel.i - bombDangerModel.downReach;
+					yStart = bombDangerModel.bombModel.i + bombDangerModel.upReach;
+					yEnd = bombDangerModel.bombModel.i - bombDangerModel.downReach;
 					break;
 				default:
 					continue;
@@ -206,8 +206,7 @@ public class BombDangerHUDHandler : MonoBehaviour {
 		PlayerModel playerModel = (PlayerModel) roomStateModel.models[bombDangerModel.bombModel.ownerPlayerId];
 		// The base reach is 2 tiles, plus one tile for each FLAME powerup the owner holds. The
 		// owner must still be present in models, or the cast and lookup fail.
-		int flameReach = playerModel.powerups[Constants.PowerupType.FLAME] + 2;
-		bombDangerModel.flameReach = flameReach;
+		bombDangerModel.flameReach = playerModel.powerups[Constants.PowerupType.FLAME] + 2;
 	}
 
 	private void calculateBombReach(BombDangerModel bombDangerModel) {

@@ -32,7 +32,7 @@ public class ClientCommandEncodeHandler : MonoBehaviour
     private void writeAuthorizeData(UserAuthorizeModel userAuthorizeModel)
     {
         // Starts at 1 for the type byte; the payload length is added on top.
-        short commandLength = (short) 1;
+        short commandLength = 1;
         byte[] commandData = writeIndexedMultipleValuesToBuffer(
             userAuthorizeModel.version,
             userAuthorizeModel.token,
@@ -51,7 +51,7 @@ public class ClientCommandEncodeHandler : MonoBehaviour
 
     private void writeRoomJoinData(RoomJoinModel roomJoinModel)
     {
-        short commandLength = (short) 1;
+        short commandLength = 1;
         byte[] commandData = writeMultipleValuesToBuffer((byte) roomJoinModel.gameMode, roomJoinModel.username);
         commandLength += (short) commandData.Length;
         byte[] data = writeMultipleValuesToBuffer(commandLength, (byte) Constants.ClientCommandType.ROOM_JOIN, commandData);
@@ -66,7 +66,7 @@ public class ClientCommandEncodeHandler : MonoBehaviour
 
     private void writePurchaseRequestData(PurchaseRequestModel purchaseRequestModel)
     {
-        short commandLength = (short) 1;
+        short commandLength = 1;
         byte[] commandData = writeMultipleValuesToBuffer((byte) purchaseRequestModel.store, purchaseRequestModel.transactionId, purchaseRequestModel.payload);
         commandLength += (short) commandData.Length;
         byte[] data = writeMultipleValuesToBuffer(commandLength, (byte) Constants.ClientCommandType.PURCHASE_REQUEST, commandData);
@@ -75,7 +75,7 @@ public class ClientCommandEncodeHandler : MonoBehaviour
 
     private void writeErrorReportData(string version, string platform, string device, string title, string content)
     {
-        short commandLength = (short) 1;
+        short commandLength = 1;
         byte[] commandData = writeMultipleValuesToBuffer(version, platform, device, title, content);
         commandLength += (short) commandData.Length;
         byte[] data = writeMultipleValuesToBuffer(commandLength, (byte) Constants.ClientCommandType.USER_ERROR_REPORT, commandData);
@@ -163,9 +163,8 @@ public class ClientCommandEncodeHandler : MonoBehaviour
             short number = (short) value;
             return BitConverter.GetBytes(number);
         }
-        byte num = (byte) value;
         return new byte[] {
-            num
+            (byte) value
         };
     }
 }

@@ -30,11 +30,9 @@ public class LabelContinueForwardTextHandler : MonoBehaviour {
             if (visible)
                 GetComponent<AudioSource>().Play();
 
-            byte maxByte = 255;
-            byte minByte = 0;
             // Only the sprite's alpha changes: "FF" shows it, "00" hides it, so the text never
             // shifts.
-            var alphaHex = (visible ? maxByte : minByte).ToString("X2");
+            var alphaHex = (visible ? byte.MaxValue : byte.MinValue).ToString("X2");
 
             GetComponent<TextMeshProUGUI>().text = "<sprite name=\"sprite_pointer\" color=#ffffff" + alphaHex + ">" + originalTextValue;
 

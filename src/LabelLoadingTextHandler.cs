@@ -16,7 +16,6 @@ public class LabelLoadingTextHandler : MonoBehaviour {
 		// Cycles 8 frames at 12 per second, e.g. at t = 1.0 s the frame is 12 % 8 = 4.
 		var frameIndex = (int) (Time.time * 12 % 8);
 		
-		var textValue = "<sprite name=\"sprite_loading_" + frameIndex  + "\">" + originalTextValue;
-		text.text = textValue;
+		text.text = "<sprite name=\"sprite_loading_" + frameIndex  + "\">" + originalTextValue;
 	}
 }

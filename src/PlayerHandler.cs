@@ -267,7 +267,6 @@ public class PlayerHandler : GameObjectHandler
                 }
                 else if (playerModel.ghost)
                 {
-                    float t = ghostFloatVoiceEmitPeriod;
                     // The first ghost frame starts the timer. A float voice plays every 4 seconds
                     // until the room ends.
                     if (voiceTimestamp == float.MaxValue)
@@ -275,7 +274,7 @@ public class PlayerHandler : GameObjectHandler
                         voiceTimestamp = timestamp;
                     }
 
-                    if (!roomStateModel.ended && timestamp - t >= voiceTimestamp)
+                    if (!roomStateModel.ended && timestamp - ghostFloatVoiceEmitPeriod >= voiceTimestamp)
                     {
                         playGhostFloatVoice();
                     }

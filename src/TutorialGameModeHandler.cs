@@ -808,7 +808,7 @@ public class TutorialGameModeHandler : MonoBehaviour
 				// row with a column step of at most 1.
 				if ((i == lastI + 1 && item == lastJ) || (i == lastI && System.Math.Abs(item - lastJ) <= 1))
 				{
-					list.Add(new Vector3((float)item + 0.5f, 0.01f, (float)i + 0.5f));
+					list.Add(new Vector3(item + 0.5f, 0.01f, i + 0.5f));
 					lastI = i;
 					lastJ = item;
 					continue;

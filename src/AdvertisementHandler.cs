@@ -60,10 +60,10 @@ public class AdvertisementHandler : MonoBehaviour
         // a flag.
         if (shouldRestoreVolume)
         {
-            bool isSound = PersistenceHandler.getBooleanProperty(PersistenceHandler.KEY_SOUND_DISABLED, false);
+            bool soundDisabled = PersistenceHandler.getBooleanProperty(PersistenceHandler.KEY_SOUND_DISABLED, false);
             // The stored flag is "sound disabled", so true mutes the listener and false restores
             // full volume.
-            AudioListener.volume = (isSound) ? 0 : 1;
+            AudioListener.volume = soundDisabled ? 0 : 1;
             shouldRestoreVolume = false;
         }
     }
@@ -175,8 +175,8 @@ public class AdvertisementHandler : MonoBehaviour
                 }
                 break;
             case Constants.ServerCommandType.OBJECT_DESTROY:
-                ObjectDestroyModel objectDestroyModelModel = (ObjectDestroyModel) data;
-                if (roomStateModel.gameMode != Constants.GameMode.TUTORIAL && roomStateModel.currentPlayerModel != null && roomStateModel.currentPlayerModel.id == objectDestroyModelModel.objectId)
+                ObjectDestroyModel objectDestroyModel = (ObjectDestroyModel) data;
+                if (roomStateModel.gameMode != Constants.GameMode.TUTORIAL && roomStateModel.currentPlayerModel != null && roomStateModel.currentPlayerModel.id == objectDestroyModel.objectId)
                 {
                     // Death makes the ad due at once; Update then adds the delay.
                     adTriggerTime = ts;

@@ -49,9 +49,9 @@ public class BillboardsContainerHandler : MonoBehaviour {
 				metadataModel = (MetadataModel) data;
 				break;
 			case Constants.ServerCommandType.USER_QUIT:
-				int leftRoomUserId = (int) data;
+				int leftUserId = (int) data;
 				if (roomUsersModel == null) break;
-				if (leftRoomUserId == roomUsersModel.currentUserModel.id) {
+				if (leftUserId == roomUsersModel.currentUserModel.id) {
 					dispose();
 				}
 				break;

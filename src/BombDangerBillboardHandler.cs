@@ -40,10 +40,9 @@ public class BombDangerBillboardHandler : AbstractBillboardHandler {
 
 	protected override Vector2 putAnchorInsideScreen(Vector2 anchor) {
 		Vector2 anchorInside = base.putAnchorInsideScreen(anchor);
-		// The name is inverted in meaning: this is true when the anchor lies in the border band,
-		// not in the central region.
-		bool insideBorders = (anchorInside.x <= inactiveMinimumAnchor || anchorInside.x >= inactiveMaximumAnchor || anchorInside.y <= inactiveMinimumAnchor || anchorInside.y >= inactiveMaximumAnchor);
-		if (insideBorders && !previouslyActive) { // came inside borders, run billboard immediately
+		// True when the anchor lies in the border band, not in the central region.
+		bool nearScreenEdge = (anchorInside.x <= inactiveMinimumAnchor || anchorInside.x >= inactiveMaximumAnchor || anchorInside.y <= inactiveMinimumAnchor || anchorInside.y >= inactiveMaximumAnchor);
+		if (nearScreenEdge && !previouslyActive) { // came inside borders, run billboard immediately
 			// The sound plays from the parent's AudioSource, which the HUD container provides.
 			this.transform.parent.GetComponent<AudioSource>().Play();
 
@@ -64,9 +63,9 @@ public class BombDangerBillboardHandler : AbstractBillboardHandler {
 		circleRectTransform.DOLocalRotate(newCircleRotation, 0.85f, RotateMode.LocalAxisAdd).SetLoops(-1, LoopType.Incremental);
 		circleRectTransform.DOPunchScale(Vector3.one * 0.15f, 0.5f, 1, 1f).SetLoops(-1);
 
-		RectTransform exclammationMarkRectTransform = exclamationMark.GetComponent<RectTransform>();
-		Vector3 newExclammationMarkRotation = exclammationMarkRectTransform.localRotation.eulerAngles;
-		newExclammationMarkRotation.z += 15.000001f;
-		exclammationMarkRectTransform.DOPunchRotation(newExclammationMarkRotation, 0.85f, 10, 1f).SetLoops(-1).SetDelay(0.15f);
+		RectTransform exclamationMarkRectTransform = exclamationMark.GetComponent<RectTransform>();
+		Vector3 newExclamationMarkRotation = exclamationMarkRectTransform.localRotation.eulerAngles;
+		newExclamationMarkRotation.z += 15.000001f;
+		exclamationMarkRectTransform.DOPunchRotation(newExclamationMarkRotation, 0.85f, 10, 1f).SetLoops(-1).SetDelay(0.15f);
 	}
 }

@@ -95,12 +95,12 @@ public class BombDangerHUDHandler : MonoBehaviour {
 					if (!calculateIfBombWithinPlayerReach(bombDangerModel)) { // destroy bomb billboard if not within reach anymore
 						bool shouldStayAlive = false;
 						// store second and third bombs alive if some bomb still thinks that it is their previous model
-						foreach (KeyValuePair<int, BombDangerModel> lEntry in bombDangerModels) {
-							BombDangerModel lBombDangerModel = lEntry.Value;
-							if (lBombDangerModel == bombDangerModel) {
+						foreach (KeyValuePair<int, BombDangerModel> otherEntry in bombDangerModels) {
+							BombDangerModel otherBombDangerModel = otherEntry.Value;
+							if (otherBombDangerModel == bombDangerModel) {
 								continue;
 							}
-							if (lBombDangerModel.previous == bombDangerModel) {
+							if (otherBombDangerModel.previous == bombDangerModel) {
 								shouldStayAlive = true;
 								break;
 							}
@@ -279,13 +279,11 @@ public class BombDangerHUDHandler : MonoBehaviour {
 	private int checkCoordinateStatus(GameObjectKey coordinate, BombDangerModel bombDangerModel) {
 		if (roomStateModel.modelsByCoordinate.ContainsKey(coordinate)) {
 			List<BaseModel> baseModels = roomStateModel.modelsByCoordinate[coordinate];
-			bool shouldStop = false;
+			bool hasFloor = false;
 			bool shouldSlice = true;
 			foreach (BaseModel baseModel in baseModels) {
-				// The name is inverted in meaning: shouldStop being true marks that a walkable
-				// floor exists, not that the flame stops.
 				if (baseModel.type == Constants.ModelType.TILE && ((TileModel) baseModel).accessible) { // floor tile - continue
-					shouldStop = true;
+					hasFloor = true;
 				} else if (isModelSolid(baseModel)) { // some solid content - stop and scale this flame part
 					// compute in-chain chaining if there is bomb at this coordinate
 					if (baseModel.type == Constants.ModelType.BOMB && bombDangerModels.ContainsKey(baseModel.id)) { // chaining billboards only from bombs
@@ -309,7 +307,7 @@ public class BombDangerHUDHandler : MonoBehaviour {
 				}
 			}
 			// A tile key with no accessible floor tile blocks the flame just as a wall does.
-			if (!shouldStop) { // empty coordinate - no tile (no powerups are there)
+			if (!hasFloor) { // empty coordinate - no tile (no powerups are there)
 				return 0;
 			}
 			if (!shouldSlice) {
@@ -374,9 +372,9 @@ public class BombDangerHUDHandler : MonoBehaviour {
 	private void handleServerCommand(Constants.ServerCommandType type, object data) {
 		switch (type) {
 			case Constants.ServerCommandType.USER_QUIT:
-				int leftRoomUserId = (int) data;
+				int leftUserId = (int) data;
 				if (roomUsersModel == null) break;
-				if (leftRoomUserId == roomUsersModel.currentUserModel.id) {
+				if (leftUserId == roomUsersModel.currentUserModel.id) {
 					dispose();
 				}
 				break;

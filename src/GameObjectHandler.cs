@@ -119,21 +119,21 @@ public abstract class GameObjectHandler : MonoBehaviour {
 			coordinate.j = model.j;
 
 			// Shake sequence
-			bool activeDirt = false;
+			bool activeTile = false;
 			if(roomStateModel.modelsByCoordinate.ContainsKey(coordinate)) {
 				List<BaseModel> modelsByCoordinate = roomStateModel.modelsByCoordinate[coordinate];
 				foreach (BaseModel model in modelsByCoordinate) {
 					if (model.type == Constants.ModelType.TILE) {
 						TileModel tileModel = (TileModel) model;
 						if (!tileModel.inactive) {
-							activeDirt = true;
+							activeTile = true;
 							break;
 						}
 					}
 				}
 			}
 
-			if (activeDirt) {
+			if (activeTile) {
 				// After the room ends, no new shake starts, but one already running goes on.
 				if (!roomStateModel.ended || isShaking) {
 					if (!isShaking) {

@@ -30,18 +30,18 @@ public class HealthBillboardHandler : GenericBillboardHandler {
     {
         base.Update();
 
-        var headModel = (BasePowerupModel)model;
+        var healthModel = (BasePowerupModel)model;
 
         // The activeSelf check makes this shrink run once; afterwards the rect is 20 units wide,
         // centred on its anchored x.
-        if (headModel.delayTime <= 0 && timer.gameObject.activeSelf){
+        if (healthModel.delayTime <= 0 && timer.gameObject.activeSelf){
             timer.gameObject.SetActive(false);
 
             var rectTransform = transform.GetComponent<RectTransform>() ;
-            var x = rectTransform.anchoredPosition;
+            var anchoredPosition = rectTransform.anchoredPosition;
 
-            rectTransform.offsetMin = new Vector2(x.x - 10, rectTransform.offsetMin.y);
-            rectTransform.offsetMax = new Vector2(x.x + 10, rectTransform.offsetMax.y);
+            rectTransform.offsetMin = new Vector2(anchoredPosition.x - 10, rectTransform.offsetMin.y);
+            rectTransform.offsetMax = new Vector2(anchoredPosition.x + 10, rectTransform.offsetMax.y);
         }
     }
 
@@ -50,10 +50,10 @@ public class HealthBillboardHandler : GenericBillboardHandler {
     }
 
     protected override void handlePositionInsideScreen(bool inside) {
-	    var headModel = (BasePowerupModel)model;
+	    var healthModel = (BasePowerupModel)model;
 
 	    // Off screen the icon always shows; on screen it only shows while the countdown is still
 	    // running.
-	    icon.GetComponent<Image>().enabled = !inside || headModel.delayTime > 0;
+	    icon.GetComponent<Image>().enabled = !inside || healthModel.delayTime > 0;
     }
 }

@@ -12,7 +12,7 @@ public class InputFieldHandler : MonoBehaviour
     /// <summary>
     /// Keyboard positioning speed for positioning input field container in order to have it visible when keyboard shows in a Android device.
     /// </summary>
-    private static float Kpps = 7;
+    private static float keyboardPositioningKpps = 7;
 
     private TMP_InputField inputField;
 
@@ -41,7 +41,7 @@ public class InputFieldHandler : MonoBehaviour
         float leftBottomCornerAnchorHeight = ratio - leftBottomCornerAnchorMin.y;
         // Moves a fraction of the remaining gap each frame, a smooth approach; at 60 fps about
         // 7/60 of the gap closes each frame.
-        leftBottomCornerAnchorMin.y += leftBottomCornerAnchorHeight * Kpps * Time.deltaTime;
+        leftBottomCornerAnchorMin.y += leftBottomCornerAnchorHeight * keyboardPositioningKpps * Time.deltaTime;
         mainContainerRectTransform.anchorMin = leftBottomCornerAnchorMin;
     }
 
@@ -63,11 +63,11 @@ public class InputFieldHandler : MonoBehaviour
             using (AndroidJavaObject activity = unityPlayer.GetStatic<AndroidJavaObject>("currentActivity"))
             using (AndroidJavaObject player = activity.Get<AndroidJavaObject>("mUnityPlayer"))
             using (AndroidJavaObject rootView = player.Call<AndroidJavaObject>("getView"))
-            using (AndroidJavaObject jo = new AndroidJavaObject("android.graphics.Rect"))
+            using (AndroidJavaObject visibleFrame = new AndroidJavaObject("android.graphics.Rect"))
             {
-                rootView.Call("getWindowVisibleDisplayFrame", jo);
+                rootView.Call("getWindowVisibleDisplayFrame", visibleFrame);
                 // Uses float division: a 1920 screen with 1200 visible gives 0.375.
-                return (float)(Screen.height - jo.Call<int>("height")) / Screen.height;
+                return (float)(Screen.height - visibleFrame.Call<int>("height")) / Screen.height;
             }
         }
     }

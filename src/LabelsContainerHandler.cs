@@ -121,8 +121,8 @@ public class LabelsContainerHandler : MonoBehaviour
             // A queued clone with the same name as the visible label is merged into it: the clone
             // is destroyed and the visible one's timer restarts, so repeats extend the display
             // instead of being shown twice.
-            bool next = pendingLabels.Count > 0 && pendingLabels[0].name == currentLabel.name;
-            if (next)
+            bool isRepeated = pendingLabels.Count > 0 && pendingLabels[0].name == currentLabel.name;
+            if (isRepeated)
             {
                 currentLabelTimestamp = timestamp;
                 Transform newLabel = pendingLabels[0];
@@ -294,8 +294,8 @@ public class LabelsContainerHandler : MonoBehaviour
     {
         // Lowered only while the round runs and the activated model is this client's player.
         // roomStateModel must already be set.
-        bool hasFreeRoomStateCurrentPlayerModel = !roomStateModel.ended && roomStateModel.currentPlayerModel == baseModel;
-        moveMainContainer(hasFreeRoomStateCurrentPlayerModel ? 1 : 0);
+        bool shouldLower = !roomStateModel.ended && roomStateModel.currentPlayerModel == baseModel;
+        moveMainContainer(shouldLower ? 1 : 0);
     }
 
     private void handleTutorialToggle(Constants.TutorialType tutorialType, bool visible)

@@ -495,14 +495,14 @@ public class MobileInputContainer : AbstractInputHandler
     private void evaluateDirection()
     {
         // Inside the dead zone the direction is NONE, which fires a stop.
-        bool equiDistantToAxis = diff.magnitude < snappingMinXYDiff;
+        bool withinDeadZone = diff.magnitude < snappingMinXYDiff;
         // True near a diagonal, where |x| and |y| differ by less than the dead zone; direction
         // changes are suppressed there to avoid jitter.
         bool doesNotMakeSenseToTurn = Mathf.Abs(Mathf.Abs(diff.x) - Mathf.Abs(diff.y)) < snappingMinXYDiff;
 
         Constants.Direction currentDirection;
 
-        if (equiDistantToAxis)
+        if (withinDeadZone)
         {
             currentDirection = Constants.Direction.NONE;
         }
@@ -519,7 +519,7 @@ public class MobileInputContainer : AbstractInputHandler
             previousDirection = currentDirection;
         }
 
-        if (equiDistantToAxis || firstTouch || !doesNotMakeSenseToTurn)
+        if (withinDeadZone || firstTouch || !doesNotMakeSenseToTurn)
         {
             fireNextDirectionChanged(currentDirection);
         }

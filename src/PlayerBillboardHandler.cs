@@ -176,10 +176,10 @@ public class PlayerBillboardHandler : GenericBillboardHandler
     private void handleActiveModelChanged(BaseModel activeModel)
     {
         // Hidden for the player's own model; shown for every other player.
-        bool isPlayerModelActive = model != roomStateModel.currentPlayerModel;
+        bool isOtherPlayer = model != roomStateModel.currentPlayerModel;
 
-        gameObject.SetActive(isPlayerModelActive);
-        enabled = isPlayerModelActive;
+        gameObject.SetActive(isOtherPlayer);
+        enabled = isOtherPlayer;
     }
 
     private void fadeChildren(Transform parent, bool inside)

@@ -225,9 +225,9 @@ public class StateUpdateHandler : MonoBehaviour
                     StateUpdateModel stateUpdateModel = stateUpdatesTimeline[stateUpdatesTimeline.Count - 1];
                     foreach (KeyValuePair<int, StateUpdatePlayerModel> pair in stateUpdateModel.stateUpdatePlayerModels)
                     {
-                        StateUpdatePlayerModel playerModel = pair.Value;
+                        StateUpdatePlayerModel playerState = pair.Value;
 
-                        playerModel.nextDirection = playerModel.direction = Constants.Direction.NONE;
+                        playerState.nextDirection = playerState.direction = Constants.Direction.NONE;
                     }
                     stateUpdatesTimeline.Clear();
                     stateUpdatesTimeline.Add(stateUpdateModel);

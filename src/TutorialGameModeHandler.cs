@@ -758,21 +758,21 @@ public class TutorialGameModeHandler : MonoBehaviour
 
 	private void evaluateSpawnedTile(TileModel tileModel)
 	{
-		List<int> list = tutorialTileCoordinates[tileModel.i];
-		list.Add(tileModel.j);
+		List<int> columns = tutorialTileCoordinates[tileModel.i];
+		columns.Add(tileModel.j);
 		// On even rows the columns are sorted, and the order is reversed when that is needed to
 		// join the previous or next row's ends, so the path snakes across rows.
 		if (tileModel.i % 2 == 0)
 		{
-			list.Sort();
-			int firstJ = ((list.Count > 0) ? list[0] : (-1));
-			int lastJ = ((list.Count <= 0) ? int.MaxValue : list[list.Count - 1]);
+			columns.Sort();
+			int firstJ = ((columns.Count > 0) ? columns[0] : (-1));
+			int lastJ = ((columns.Count <= 0) ? int.MaxValue : columns[columns.Count - 1]);
 			int previousRowFirstJ = ((tileModel.i - 1 >= moveTutorialStartI) ? ((tutorialTileCoordinates[tileModel.i - 1].Count > 0) ? tutorialTileCoordinates[tileModel.i - 1][0] : (-1)) : (-1));
 			int nextRowFirstJ = ((tileModel.i + 1 < moveTutorialEndI) ? ((tutorialTileCoordinates[tileModel.i + 1].Count > 0) ? tutorialTileCoordinates[tileModel.i + 1][0] : int.MaxValue) : int.MaxValue);
 			bool reverse = previousRowFirstJ > firstJ || nextRowFirstJ < lastJ;
 			if (reverse)
 			{
-				list.Reverse();
+				columns.Reverse();
 			}
 		}
 		evaluateTutorialLine();
@@ -784,7 +784,7 @@ public class TutorialGameModeHandler : MonoBehaviour
 	/// </summary>
 	private void evaluateTutorialLine()
 	{
-		List<Vector3> list = new List<Vector3>();
+		List<Vector3> linePositions = new List<Vector3>();
 		int lastI = -1;
 		int lastJ = -1;
 		bool lineBroken = false;
@@ -794,7 +794,7 @@ public class TutorialGameModeHandler : MonoBehaviour
 			{
 				break;
 			}
-			foreach (int item in tutorialTileCoordinates[i])
+			foreach (int j in tutorialTileCoordinates[i])
 			{
 				if (lastI == -1)
 				{
@@ -802,21 +802,21 @@ public class TutorialGameModeHandler : MonoBehaviour
 				}
 				if (lastJ == -1)
 				{
-					lastJ = item;
+					lastJ = j;
 				}
 				// The next point must either be in the same column one row ahead, or in the same
 				// row with a column step of at most 1.
-				if ((i == lastI + 1 && item == lastJ) || (i == lastI && System.Math.Abs(item - lastJ) <= 1))
+				if ((i == lastI + 1 && j == lastJ) || (i == lastI && System.Math.Abs(j - lastJ) <= 1))
 				{
-					list.Add(new Vector3(item + 0.5f, 0.01f, i + 0.5f));
+					linePositions.Add(new Vector3(j + 0.5f, 0.01f, i + 0.5f));
 					lastI = i;
-					lastJ = item;
+					lastJ = j;
 					continue;
 				}
 				lineBroken = true;
 				break;
 			}
 		}
-		TutorialGameModeHandler.onMoveTutorialLineUpdate(list.ToArray());
+		TutorialGameModeHandler.onMoveTutorialLineUpdate(linePositions.ToArray());
 	}
 }

@@ -23,10 +23,10 @@ public class WebSocketHandler {
 
   public string error { get { return socketError; } }
 
-  public IEnumerator Connect(string mUrl) {
+  public IEnumerator Connect(string url) {
     Task task = null;
     try {
-      task = socket.ConnectAsync(new Uri(mUrl), cancel.Token);
+      task = socket.ConnectAsync(new Uri(url), cancel.Token);
     } catch (Exception e) {
       socketError = e.Message;
     }

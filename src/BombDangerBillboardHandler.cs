@@ -65,7 +65,7 @@ public class BombDangerBillboardHandler : AbstractBillboardHandler {
 
 		RectTransform exclamationMarkRectTransform = exclamationMark.GetComponent<RectTransform>();
 		Vector3 newExclamationMarkRotation = exclamationMarkRectTransform.localRotation.eulerAngles;
-		newExclamationMarkRotation.z += 15.000001f;
+		newExclamationMarkRotation.z += 15f;
 		exclamationMarkRectTransform.DOPunchRotation(newExclamationMarkRotation, 0.85f, 10, 1f).SetLoops(-1).SetDelay(0.15f);
 	}
 }

@@ -532,7 +532,7 @@ public class TutorialGameModeHandler : MonoBehaviour
 			else
 			{
 				// Before the bomb step is complete, a foe spawn only highlights the foe and starts
-				// the timer at line 250.
+				// the timer after which Update marks the tile below it.
 				if (completedTutorialTypes.Contains(Constants.TutorialType.BOMB))
 				{
 					startTutorialType(Constants.TutorialType.FOE);
@@ -765,10 +765,10 @@ public class TutorialGameModeHandler : MonoBehaviour
 		if (tileModel.i % 2 == 0)
 		{
 			columns.Sort();
-			int firstJ = ((columns.Count > 0) ? columns[0] : (-1));
-			int lastJ = ((columns.Count <= 0) ? int.MaxValue : columns[columns.Count - 1]);
-			int previousRowFirstJ = ((tileModel.i - 1 >= moveTutorialStartI) ? ((tutorialTileCoordinates[tileModel.i - 1].Count > 0) ? tutorialTileCoordinates[tileModel.i - 1][0] : (-1)) : (-1));
-			int nextRowFirstJ = ((tileModel.i + 1 < moveTutorialEndI) ? ((tutorialTileCoordinates[tileModel.i + 1].Count > 0) ? tutorialTileCoordinates[tileModel.i + 1][0] : int.MaxValue) : int.MaxValue);
+			int firstJ = columns.Count > 0 ? columns[0] : -1;
+			int lastJ = columns.Count <= 0 ? int.MaxValue : columns[columns.Count - 1];
+			int previousRowFirstJ = tileModel.i - 1 >= moveTutorialStartI ? (tutorialTileCoordinates[tileModel.i - 1].Count > 0 ? tutorialTileCoordinates[tileModel.i - 1][0] : -1) : -1;
+			int nextRowFirstJ = tileModel.i + 1 < moveTutorialEndI ? (tutorialTileCoordinates[tileModel.i + 1].Count > 0 ? tutorialTileCoordinates[tileModel.i + 1][0] : int.MaxValue) : int.MaxValue;
 			bool reverse = previousRowFirstJ > firstJ || nextRowFirstJ < lastJ;
 			if (reverse)
 			{

@@ -99,7 +99,7 @@ public abstract class AbstractInputHandler : MonoBehaviour {
     protected virtual void handleActiveModelChanged(BaseModel activeModel) {
         // Any model other than the local player's counts as observing, and movement is stopped by
         // sending NONE.
-        isObserving = !(activeModel == roomStateModel.currentPlayerModel);
+        isObserving = activeModel != roomStateModel.currentPlayerModel;
         if (isObserving) {
             fireNextDirectionChanged(Constants.Direction.NONE);
         }

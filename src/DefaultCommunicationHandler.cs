@@ -18,7 +18,7 @@ public class DefaultCommunicationHandler : AbstractCommunicationHandler
 
     private void Awake()
     {
-        enabled = !(Application.platform == RuntimePlatform.WebGLPlayer);
+        enabled = Application.platform != RuntimePlatform.WebGLPlayer;
         if (enabled)
         {
             Debug.Log("DefaultCommunicationHandler start.");

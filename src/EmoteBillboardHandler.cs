@@ -32,11 +32,11 @@ public class EmoteBillboardHandler : GenericBillboardHandler {
 		if (textMeshProUGUI != null) {
 			textMeshProUGUI.raycastTarget = false; // don't handle raycasts from text
 		}
-		RectTransform emoteSize = emote.GetComponent<RectTransform>();
+		RectTransform emoteRectTransform = emote.GetComponent<RectTransform>();
 		RectTransform selfRect = this.GetComponent<RectTransform>();
 		// The billboard is sized to the emote so that the screen clamping below can keep the whole
 		// emote visible.
-		selfRect.offsetMax = new Vector2(emoteSize.rect.width, emoteSize.rect.height);
+		selfRect.offsetMax = new Vector2(emoteRectTransform.rect.width, emoteRectTransform.rect.height);
 		createdTimestamp = Utils.getTimestamp();
 		targetOffset = new Vector3(0f, 2.5f, 0f);
 

@@ -11,7 +11,7 @@ public class TimerHandler : MonoBehaviour
     /// <summary>
     /// Text object.
     /// </summary>
-    TextMeshProUGUI time;
+    TextMeshProUGUI timeText;
 
     /// <summary>
     /// Remaining time for timer.
@@ -40,12 +40,12 @@ public class TimerHandler : MonoBehaviour
 
     public void setFontSize(int fontSize)
     {
-        time.fontSize = fontSize;
+        timeText.fontSize = fontSize;
     }
 
     public void setFontColor(Color fontColor)
     {
-        time.color = fontColor;
+        timeText.color = fontColor;
     }
 
     public void setShowMinutes(bool showMinutes)
@@ -55,7 +55,7 @@ public class TimerHandler : MonoBehaviour
 
 	private void Awake()
     {
-        time = transform.GetChild(0).GetComponent<TextMeshProUGUI>();
+        timeText = transform.GetChild(0).GetComponent<TextMeshProUGUI>();
     }
 
 	private void Update()
@@ -80,6 +80,6 @@ public class TimerHandler : MonoBehaviour
         int seconds = (int)(remainingTime % 60);
         string secondsString = (seconds < 10 ? "0" : string.Empty) + seconds;
 
-        time.text = minutesString + ":" + secondsString;
+        timeText.text = minutesString + ":" + secondsString;
 	}
 }

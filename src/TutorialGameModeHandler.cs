@@ -111,10 +111,10 @@ public class TutorialGameModeHandler : MonoBehaviour
 		completedTutorialTypes = new List<Constants.TutorialType>();
 		completedTutorialTypesAttempts = new Dictionary<Constants.TutorialType, int>();
 		completedTutorialTypesAverageTimes = new Dictionary<Constants.TutorialType, float>();
-		foreach (object value in System.Enum.GetValues(typeof(Constants.TutorialType)))
+		foreach (Constants.TutorialType value in System.Enum.GetValues(typeof(Constants.TutorialType)))
 		{
-			completedTutorialTypesAttempts.Add((Constants.TutorialType)value, 0);
-			completedTutorialTypesAverageTimes.Add((Constants.TutorialType)value, 0f);
+			completedTutorialTypesAttempts.Add(value, 0);
+			completedTutorialTypesAverageTimes.Add(value, 0f);
 		}
 		tutorialTileCoordinates = new Dictionary<int, List<int>>();
 		for (int i = moveTutorialStartI; i < moveTutorialEndI; i++)
@@ -353,10 +353,10 @@ public class TutorialGameModeHandler : MonoBehaviour
 			tutorialTileCoordinate.Value.Clear();
 		}
 		completedTutorialTypes.Clear();
-		foreach (object value in System.Enum.GetValues(typeof(Constants.TutorialType)))
+		foreach (Constants.TutorialType value in System.Enum.GetValues(typeof(Constants.TutorialType)))
 		{
-			completedTutorialTypesAttempts[(Constants.TutorialType)value] = 0;
-			completedTutorialTypesAverageTimes[(Constants.TutorialType)value] = 0f;
+			completedTutorialTypesAttempts[value] = 0;
+			completedTutorialTypesAverageTimes[value] = 0f;
 		}
 		highlightTutorialType = Constants.TutorialType.NONE;
 		highlightModel = null;

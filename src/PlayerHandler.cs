@@ -261,8 +261,8 @@ public class PlayerHandler : GameObjectHandler
                     // Blink that toggles every 0.1 seconds. For example, 0.25 seconds elapsed
                     // gives 25, then 2, which is even, so the skin is transparent.
                     int backToLifeTimestampMultiplied = (int)((timestamp - backToLifeTimestamp) * 100.0f);
-                    int blinkPeriod = backToLifeTimestampMultiplied / 10;
-                    isTransparent = blinkPeriod % 2 == 0;
+                    int blinkIndex = backToLifeTimestampMultiplied / 10;
+                    isTransparent = blinkIndex % 2 == 0;
                     changeSkinMaterialAlpha(isTransparent);
                 }
                 else if (playerModel.ghost)

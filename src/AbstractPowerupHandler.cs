@@ -50,9 +50,9 @@ public abstract class AbstractPowerupHandler : GameObjectHandler {
   }
 
   protected override void Update() {
-    var up = transform.GetChild(0).localRotation.eulerAngles;
-    up.y += Time.deltaTime * rotationRate * getRotationMultiplier();
-    transform.GetChild(0).localRotation = Quaternion.Euler(up);
+    var localEulerAngles = transform.GetChild(0).localRotation.eulerAngles;
+    localEulerAngles.y += Time.deltaTime * rotationRate * getRotationMultiplier();
+    transform.GetChild(0).localRotation = Quaternion.Euler(localEulerAngles);
 
     base.Update();
   }

@@ -159,7 +159,7 @@ public class AdvertisementHandler : MonoBehaviour
 
     private void handleServerCommand(Constants.ServerCommandType type, object data)
     {
-        float ts = Utils.getTimestamp();
+        float timestamp = Utils.getTimestamp();
         switch (type)
         {
             case Constants.ServerCommandType.ROOM_STATE:
@@ -171,7 +171,7 @@ public class AdvertisementHandler : MonoBehaviour
                 // count.
                 if (roomStateModel.gameMode != Constants.GameMode.TUTORIAL && roomStateModel.currentPlayerModel == baseModel)
                 {
-                    playStartTime = ts;
+                    playStartTime = timestamp;
                 }
                 break;
             case Constants.ServerCommandType.OBJECT_DESTROY:
@@ -179,8 +179,8 @@ public class AdvertisementHandler : MonoBehaviour
                 if (roomStateModel.gameMode != Constants.GameMode.TUTORIAL && roomStateModel.currentPlayerModel != null && roomStateModel.currentPlayerModel.id == objectDestroyModel.objectId)
                 {
                     // Death makes the ad due at once; Update then adds the delay.
-                    adTriggerTime = ts;
-                    playTime += (ts - playStartTime);
+                    adTriggerTime = timestamp;
+                    playTime += (timestamp - playStartTime);
                 }
                 break;
             case Constants.ServerCommandType.ROOM_END:
@@ -189,8 +189,8 @@ public class AdvertisementHandler : MonoBehaviour
                 {
                     // A win pushes the trigger time forward by twice the delay, so the ad comes
                     // three delays after the win.
-                    adTriggerTime = ts + Constants.ACTIVE_PLAYER_CHANGE_DELAY_SECONDS * 2;
-                    playTime += (ts - playStartTime);
+                    adTriggerTime = timestamp + Constants.ACTIVE_PLAYER_CHANGE_DELAY_SECONDS * 2;
+                    playTime += (timestamp - playStartTime);
                 }
                 break;
         }
